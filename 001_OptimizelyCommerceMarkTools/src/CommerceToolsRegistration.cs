@@ -10,6 +10,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
 using Optimizely.Opal.Tools;
 
 namespace Optimizely.Commerce.Mark.Tools;
@@ -119,5 +120,28 @@ internal sealed class CommerceToolRegistry
         return exemption != null
             ? CommerceToolDeclaration.Exempt(tool, exemption.Reason)
             : CommerceToolDeclaration.Undeclared(tool);
+    }
+}
+
+/// <summary>
+/// The add-on's registration: every declared tool type goes to the tool SDK, beside the guard and
+/// the services the tools share.
+/// </summary>
+public static class CommerceToolsServiceCollectionExtensions
+{
+    public static IServiceCollection AddCommerceMarkTools(this IServiceCollection services)
+    {
+        services.AddHttpClient();
+        services.AddMemoryCache();
+        services.AddHttpContextAccessor();
+        services.AddScoped<Optimizely.Commerce.Mark.Core.OptiIdTokenHelper>();
+        services.AddScoped<Optimizely.Commerce.Mark.Core.GraphApiClient>();
+        services.AddScoped<CommerceToolGuard>();
+        foreach (var declaration in CommerceToolRegistry.Default.Declarations)
+        {
+            services.AddOpalTool(declaration.ToolType);
+        }
+
+        return services;
     }
 }

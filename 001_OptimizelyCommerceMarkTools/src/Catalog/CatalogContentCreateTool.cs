@@ -64,7 +64,7 @@ internal class CatalogContentCreateTool
         CreateContentParameters parameters,
         OpalToolContext context)
     {
-        var refusal = (await _guard.AuthorizeAsync<CatalogContentCreateTool>(context)).Denied;
+        var refusal = (await _guard.AuthorizeAsync<CatalogContentCreateTool>(context)).Refusal;
         // Here a refusal is wrapped by CommerceAccessRefusal.ForCatalog, whereas the Graph tools
         // return the guard's refusal as it is.
         if (refusal is not null) return CommerceAccessRefusal.ForCatalog(refusal);
@@ -137,7 +137,7 @@ internal class CatalogContentCreateTool
         OpalCallbackContext context)
     {
         // Re-check on the follow-up call: auth is re-resolved here and never carried across from the island.
-        var refusal = (await _guard.AuthorizeAsync<CatalogContentCreateTool>(context)).Denied;
+        var refusal = (await _guard.AuthorizeAsync<CatalogContentCreateTool>(context)).Refusal;
         // Authorization is checked again before any work. On refusal nothing is created, and the
         // refusal is wrapped the same way as in ExecuteAsync.
         object response = refusal is null

@@ -61,7 +61,7 @@ internal class CatalogContentSearchTool
         // Authorization comes before logging and before any catalog work. A non-null Response is
         // the guard's refusal and is returned unchanged, so a refused caller never reaches the
         // service.
-        var refusal = (await _guard.AuthorizeAsync<CatalogContentSearchTool>(context)).Response;
+        var refusal = (await _guard.AuthorizeAsync<CatalogContentSearchTool>(context)).Refusal;
         if (refusal != null)
             return refusal;
 

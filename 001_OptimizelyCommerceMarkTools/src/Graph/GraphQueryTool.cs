@@ -45,8 +45,8 @@ per-item rights matter."
     {
         // Raw Graph results carry no AccessRights/Classification, so there is nothing to filter them by.
         // The management-area role is the only gate this pass; per-item rights need a catalog/marketing source.
-        var refusal = (await _guard.AuthorizeAsync<GraphQueryTool>(context)).Denied;
-        // A non-null Denied value returns before any Graph request is made, so a refused caller
+        var refusal = (await _guard.AuthorizeAsync<GraphQueryTool>(context)).Refusal;
+        // A non-null Refusal value returns before any Graph request is made, so a refused caller
         // never reaches the client.
         if (refusal is not null) return refusal;
 

@@ -82,7 +82,7 @@ Example query:
     {
         // Raw Graph results carry no AccessRights/Classification, so there is nothing to filter them by.
         // The management-area role is the only gate this pass; per-item rights need a catalog/marketing source.
-        var refusal = (await _guard.AuthorizeAsync<GraphSchemaTool>(context)).Denied;
+        var refusal = (await _guard.AuthorizeAsync<GraphSchemaTool>(context)).Refusal;
         // Authorization runs before the cache lookup, so a cached schema is still never returned
         // to a caller the guard refuses.
         if (refusal is not null) return refusal;

@@ -1,0 +1,16 @@
+/*
+ * Stand-in: registers the platform's services as the commerce site would.
+ */
+using Mediachase.Commerce.Markets;
+
+namespace Microsoft.Extensions.DependencyInjection;
+
+public static class PlatformServiceCollectionExtensions
+{
+    public static IServiceCollection AddCommercePlatform(this IServiceCollection services)
+    {
+        services.AddSingleton<MarketServiceStandIn>();
+        services.AddSingleton<IMarketService>(sp => sp.GetRequiredService<MarketServiceStandIn>());
+        return services;
+    }
+}
