@@ -1,6 +1,7 @@
 /*
  * Stand-in: registers the platform's services as the commerce site would.
  */
+using EPiServer.Security;
 using Mediachase.Commerce.Markets;
 
 namespace Microsoft.Extensions.DependencyInjection;
@@ -11,6 +12,8 @@ public static class PlatformServiceCollectionExtensions
     {
         services.AddSingleton<MarketServiceStandIn>();
         services.AddSingleton<IMarketService>(sp => sp.GetRequiredService<MarketServiceStandIn>());
+        services.AddHttpContextAccessor();
+        services.AddSingleton<IPrincipalAccessor, PrincipalAccessor>();
         return services;
     }
 }

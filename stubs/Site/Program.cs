@@ -5,6 +5,7 @@
  */
 using EPiServer.Authorization;
 using EPiServer.OptimizelyIdentity;
+using EPiServer.ServiceLocation;
 using Optimizely.Commerce.Mark.Tools;
 using Optimizely.Opal.Tools;
 
@@ -13,6 +14,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.Configure<OptimizelyIdentityOptions>(builder.Configuration.GetSection("OptimizelyIdentity"));
 builder.Services.Configure<CommercePolicyOptions>(builder.Configuration.GetSection("CommercePolicy"));
 builder.Services.AddCommercePlatform();
+builder.Services.AddServiceConfigurations(typeof(Optimizely.Commerce.Mark.Core.Security.CommerceAccessDeniedException).Assembly, typeof(CommerceToolsServiceCollectionExtensions).Assembly);
 builder.Services.AddCommerceMarkTools();
 
 var app = builder.Build();
