@@ -22,7 +22,6 @@ using EPiServer.Core;
 using EPiServer.Security;
 using EPiServer.Shell;
 using EPiServer.Web.Routing;
-using Optimizely.Commerce.Mark.Core.Interfaces;
 using Optimizely.Commerce.Mark.Core.Model.Orders;
 using Mediachase.Commerce;
 using Mediachase.Commerce.Inventory;

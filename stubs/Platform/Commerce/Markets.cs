@@ -26,10 +26,7 @@ namespace Mediachase.Commerce
         public override string ToString() => CurrencyCode;
         public static implicit operator Currency(string code) => new(code.ToUpperInvariant());
     }
-}
 
-namespace Mediachase.Commerce.Markets
-{
     public interface IMarket
     {
         MarketId MarketId { get; }
@@ -43,7 +40,10 @@ namespace Mediachase.Commerce.Markets
         IEnumerable<CultureInfo> Languages { get; }
         IEnumerable<string> Countries { get; }
     }
+}
 
+namespace Mediachase.Commerce.Markets
+{
     public class MarketImpl : IMarket
     {
         public MarketImpl(MarketId marketId) => MarketId = marketId;
