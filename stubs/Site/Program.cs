@@ -21,6 +21,7 @@ var app = builder.Build();
 
 app.MapOpalTools();
 app.MapSignInService();
+app.MapGraphIndex(() => []);
 SampleData.Seed(app.Services);
 
 app.Run();
