@@ -5,7 +5,7 @@ using System.Globalization;
 using Mediachase.Commerce;
 using Mediachase.Commerce.Markets;
 
-internal static class SampleData
+internal static partial class SampleData
 {
     public static void Seed(IServiceProvider services)
     {
@@ -14,6 +14,7 @@ internal static class SampleData
         markets.Add(Market("US", "United States", "USD", ["en"], ["USA", "CAN"], enabled: true));
         markets.Add(Market("SE", "Sweden", "SEK", ["sv", "en"], ["SWE"], enabled: true, extraCurrencies: ["EUR"]));
         markets.Add(Market("UK", "United Kingdom", "GBP", ["en"], ["GBR"], enabled: false));
+        SeedCatalog(services);
     }
 
     private static MarketImpl Market(string id, string name, string currency, string[] languages, string[] countries, bool enabled, string[]? extraCurrencies = null) => new(new MarketId(id))
