@@ -479,9 +479,9 @@ internal class CatalogContentRemoveTool
 
     private static string DescribeAmbiguousEntry(string entry, CatalogContentResolution resolution)
     {
-        // Candidates are described without their codes, matching the candidate lookup's withCodes
-        // flag.
-        return $"'{entry}' ({resolution.MatchCount} matches: {CatalogIdentifierResolution.DescribeCandidates(resolution, withCodes: false)})";
+        // Candidates are described by name and code, without their content types, matching the
+        // candidate lookup's includeContentType flag.
+        return $"'{entry}' ({resolution.MatchCount} matches: {CatalogIdentifierResolution.DescribeCandidates(resolution, includeContentType: false)})";
     }
 
     /// <summary>

@@ -8,18 +8,15 @@
  */
 using System.Security.Claims;
 using Mediachase.Commerce.Catalog;
-using Mediachase.Commerce.Inventory;
 using Mediachase.Commerce.Pricing;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Optimizely.Commerce.Mark.Core.Helper;
 using Optimizely.Commerce.Mark.Core.Model;
 using System.ComponentModel;
 using EPiServer;
 using EPiServer.Commerce.Catalog.ContentTypes;
 using EPiServer.Core;
-using EPiServer.Globalization;
 using EPiServer.Security;
 
 namespace Optimizely.Commerce.Mark.Tools.Catalog;
