@@ -21,7 +21,7 @@ var app = builder.Build();
 
 app.MapOpalTools();
 app.MapSignInService();
-app.MapGraphIndex(() => []);
+app.MapGraphIndex(() => GraphDocuments.FromCatalog(app.Services));
 SampleData.Seed(app.Services);
 
 app.Run();
