@@ -127,7 +127,7 @@ namespace EPiServer.Core
     /// Base of content and blocks. Its content properties are the public read-write properties
     /// declared by the model classes (below the platform's infrastructure base).
     /// </summary>
-    public abstract class ContentData : IContentData
+    public abstract partial class ContentData : IContentData
     {
         private static readonly ConcurrentDictionary<Type, PropertyInfo[]> ContentProperties = new();
 
@@ -197,7 +197,7 @@ namespace EPiServer.Core
     /// change tracking, route segment and its access list. Catalog content, campaigns and
     /// promotions all derive from it.
     /// </summary>
-    public abstract class ContentItemBase : ContentData, IContent, ILocale, IVersionable, IChangeTrackable, IRoutable, ISecurable
+    public abstract partial class ContentItemBase : ContentData, IContent, ILocale, IVersionable, IChangeTrackable, IRoutable, ISecurable
     {
         private ISecurityDescriptor? _securityDescriptor;
 

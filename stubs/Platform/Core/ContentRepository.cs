@@ -44,7 +44,7 @@ namespace EPiServer.Core
 
 namespace EPiServer
 {
-    public interface IContentLoader
+    public partial interface IContentLoader
     {
         T Get<T>(ContentReference contentLink) where T : IContentData;
         T Get<T>(ContentReference contentLink, CultureInfo language) where T : IContentData;
@@ -60,7 +60,7 @@ namespace EPiServer
         IEnumerable<IContent> GetItems(IEnumerable<ContentReference> contentLinks, LoaderOptions settings);
     }
 
-    public interface IContentRepository : IContentLoader
+    public partial interface IContentRepository : IContentLoader
     {
         ContentReference Save(IContent content, SaveAction action, AccessLevel access);
         void Delete(ContentReference contentLink, bool forceDelete, AccessLevel access);
