@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -33,5 +34,48 @@ public class GraphTests(SiteFixture site)
 
         (status, _) = await site.CallAsync(tool, new Dictionary<string, string> { [parameter] = "{ Content( {" });
         Assert.Equal(500, status);
+    }
+
+    private async Task<JsonElement> CatalogQueryAsync(object parameters, string user = "admin")
+    {
+        var (status, body) = await site.CallAsync("catalog_query", parameters, user);
+        Assert.Equal(200, status);
+        return JsonSerializer.Deserialize<JsonElement>(body.GetString()!).GetProperty("data").GetProperty("Content");
+    }
+
+    private static List<string?> Codes(JsonElement content) =>
+        content.GetProperty("items").EnumerateArray().Select(i => i.TryGetProperty("Code", out var code) ? code.GetString() : null).ToList();
+
+    [Fact]
+    public async Task CatalogQueryFindsItemsByTypeNameCodeAndParentWithALimit()
+    {
+        var variants = await CatalogQueryAsync(new { contentType = "VariationContent", code = "oxford", limit = 1 }, "cataloger");
+        Assert.True(variants.GetProperty("total").GetInt32() > 1);
+        Assert.StartsWith("SKU-OXFORD", Assert.Single(Codes(variants)));
+        Assert.True(variants.GetProperty("items")[0].GetProperty("PricePerMarket").GetArrayLength() > 0);
+
+        var shirts = await CatalogQueryAsync(new { name = "oxford shirt", contentType = "ProductContent" });
+        var product = shirts.GetProperty("items")[0];
+        var children = await CatalogQueryAsync(new { parentId = product.GetProperty("ContentLink").GetProperty("Id").GetInt32().ToString() });
+        Assert.All(Codes(children), code => Assert.StartsWith("SKU-OXFORD", code));
+
+        // A quote in a value stays inside its string literal.
+        Assert.Equal(0, (await CatalogQueryAsync(new { name = "say \"hi\"" })).GetProperty("total").GetInt32());
+    }
+
+    [Fact]
+    public async Task CatalogQueryAnswersFromTheContentAsItIsNow()
+    {
+        Assert.Equal(0, (await CatalogQueryAsync(new { name = "Graph Cardigan" })).GetProperty("total").GetInt32());
+        var (_, island) = await site.CallAsync("catalog_content_create", new { parentCode = "mens", contentType = "FashionProduct", name = "Graph Cardigan" });
+        await site.ConfirmAsync("catalog_content_create", island);
+        Assert.Equal(1, (await CatalogQueryAsync(new { name = "Graph Cardigan" })).GetProperty("total").GetInt32());
+    }
+
+    [Fact]
+    public async Task CatalogQueryIsRefusedWithoutTheCatalogRole()
+    {
+        var (_, body) = await site.CallAsync("catalog_query", new { name = "oxford" }, "visitor");
+        Assert.Equal(403, body.GetProperty("statusCode").GetInt32());
     }
 }
