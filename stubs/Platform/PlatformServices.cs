@@ -15,6 +15,7 @@ public static class PlatformServiceCollectionExtensions
         services.AddHttpContextAccessor();
         services.AddSingleton<IPrincipalAccessor, PrincipalAccessor>();
         services.AddCommerceOrders();
+        services.AddContentPlatform();
         return services;
     }
 }

@@ -1,24 +1,38 @@
 /*
- * Stand-in for the platform's inventory (Mediachase.Commerce.InventoryService): stock records per
- * entry code and warehouse held in memory, and the serializer for the inventory operation keys an
- * order's shipments keep for the requests made on their lines.
+ * Stand-in for the platform's inventory as orders use it (Mediachase.Commerce.InventoryService):
+ * reading and saving one stock record, the quantity sellable beyond stock, and the serializer for
+ * the inventory operation keys an order's shipments keep for the requests made on their lines.
  */
-using System.Collections.Concurrent;
 using System.Globalization;
 
 namespace Mediachase.Commerce.InventoryService
 {
-    public class InventoryRecord
+    public partial class InventoryRecord
     {
-        public string CatalogEntryCode { get; set; } = string.Empty;
-        public string WarehouseCode { get; set; } = string.Empty;
-        public bool IsTracked { get; set; } = true;
-        public decimal PurchaseAvailableQuantity { get; set; }
+        /// <summary>Stock that may be sold beyond the purchase-available quantity.</summary>
         public decimal AdditionalQuantity { get; set; }
-        public decimal BackorderAvailableQuantity { get; set; }
-        public decimal PreorderAvailableQuantity { get; set; }
 
         internal InventoryRecord Copy() => (InventoryRecord)MemberwiseClone();
+    }
+
+    public partial interface IInventoryService
+    {
+        InventoryRecord? Get(string catalogEntryCode, string? warehouseCode);
+        void Save(InventoryRecord record);
+    }
+
+    public partial class InventoryServiceStandIn
+    {
+        /// <summary>A copy of the record for the code in the warehouse; Save stores a change.</summary>
+        public InventoryRecord? Get(string catalogEntryCode, string? warehouseCode)
+        {
+            lock (_records)
+            {
+                var record = _records.FirstOrDefault(r => string.Equals(r.CatalogEntryCode, catalogEntryCode, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(r.WarehouseCode, warehouseCode, StringComparison.OrdinalIgnoreCase));
+                return record is null ? null : record.Copy();
+            }
+        }
     }
 
     public enum InventoryRequestType
@@ -37,39 +51,6 @@ namespace Mediachase.Commerce.InventoryService
         public string WarehouseCode { get; set; } = string.Empty;
         public decimal PurchaseRequestedChange { get; set; }
         public decimal BackorderRequestedChange { get; set; }
-    }
-
-    public interface IInventoryService
-    {
-        InventoryRecord? Get(string catalogEntryCode, string? warehouseCode);
-        IList<InventoryRecord> QueryByEntry(IEnumerable<string> catalogEntryCodes);
-        void Save(IEnumerable<InventoryRecord> records);
-    }
-
-    /// <summary>Holds one record per code and warehouse; readers get copies, Save replaces.</summary>
-    public class InventoryServiceStandIn : IInventoryService
-    {
-        private readonly ConcurrentDictionary<(string, string), InventoryRecord> _records = new();
-
-        private static (string, string) Key(string code, string? warehouse) =>
-            (code.ToUpperInvariant(), (warehouse ?? string.Empty).ToUpperInvariant());
-
-        public InventoryRecord? Get(string catalogEntryCode, string? warehouseCode) =>
-            _records.TryGetValue(Key(catalogEntryCode, warehouseCode), out var record) ? record.Copy() : null;
-
-        public IList<InventoryRecord> QueryByEntry(IEnumerable<string> catalogEntryCodes)
-        {
-            var codes = new HashSet<string>(catalogEntryCodes, StringComparer.OrdinalIgnoreCase);
-            return _records.Values.Where(r => codes.Contains(r.CatalogEntryCode)).Select(r => r.Copy()).ToList();
-        }
-
-        public void Save(IEnumerable<InventoryRecord> records)
-        {
-            foreach (var record in records)
-            {
-                _records[Key(record.CatalogEntryCode, record.WarehouseCode)] = record.Copy();
-            }
-        }
     }
 }
 

@@ -1,11 +1,9 @@
 /*
- * Stand-in: registers the platform's order services (orders, inventory, applications) as the
- * commerce site would; called from AddCommercePlatform.
+ * Stand-in: registers the platform's order services as the commerce site would; called from
+ * AddCommercePlatform.
  */
-using EPiServer.Applications;
 using EPiServer.Commerce.Order;
 using EPiServer.Commerce.Order.Internal;
-using Mediachase.Commerce.InventoryService;
 using Mediachase.Commerce.InventoryService.BusinessLogic;
 
 namespace Microsoft.Extensions.DependencyInjection;
@@ -22,11 +20,10 @@ public static class OrderPlatformServiceCollectionExtensions
         services.AddSingleton<IPurchaseOrderProcessor, PurchaseOrderProcessor>();
         services.AddSingleton<IShipmentProcessor, ShipmentProcessor>();
         services.AddSingleton<IReturnOrderService, ReturnOrderService>();
-        services.AddSingleton<InventoryServiceStandIn>();
-        services.AddSingleton<IInventoryService>(sp => sp.GetRequiredService<InventoryServiceStandIn>());
+        services.AddSingleton<IOrderFormCalculator, OrderFormCalculator>();
+        services.AddSingleton<IShippingCalculator, ShippingCalculator>();
         services.AddSingleton<OperationKeySerializer>();
-        services.AddSingleton<ApplicationResolverStandIn>();
-        services.AddSingleton<IApplicationResolver>(sp => sp.GetRequiredService<ApplicationResolverStandIn>());
+        services.AddSingleton<EPiServer.Commerce.Catalog.ThumbnailUrlResolver>();
         return services;
     }
 }

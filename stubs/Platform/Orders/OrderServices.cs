@@ -256,7 +256,7 @@ namespace EPiServer.Commerce.Order
                 if (inventory.Get(lineItem.Code, shipment.WarehouseCode) is { } record)
                 {
                     record.PurchaseAvailableQuantity += allocate ? -lineItem.Quantity : lineItem.Quantity;
-                    inventory.Save([record]);
+                    inventory.Save(record);
                 }
                 lineItem.IsInventoryAllocated = allocate;
             }
