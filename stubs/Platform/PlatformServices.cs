@@ -14,6 +14,7 @@ public static class PlatformServiceCollectionExtensions
         services.AddSingleton<IMarketService>(sp => sp.GetRequiredService<MarketServiceStandIn>());
         services.AddHttpContextAccessor();
         services.AddSingleton<IPrincipalAccessor, PrincipalAccessor>();
+        services.AddCommerceMarketing();
         return services;
     }
 }
