@@ -10,7 +10,6 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using EPiServer.Core;
 using Optimizely.Commerce.Mark.Core;
-using Optimizely.Commerce.Mark.Core.Extensions;
 using Optimizely.Commerce.Mark.Core.Model;
 using Optimizely.Commerce.Mark.Core.Security;
 using Optimizely.Opal.Tools;
@@ -101,12 +100,12 @@ internal class UpdateCampaignTool(IPromotionService promotionService, CommerceTo
     /// </summary>
     private async Task<CampaignResponseModel?> UpdateCampaignAsync(UpdateCampaignParameters parameters)
     {
-        // Name is passed through even when null, while a null Description is replaced with an
-        // empty string before it reaches the service.
+        // Name and Description are passed through even when null, and the service keeps the
+        // existing value of a field that is null.
         var updateModel = new UpdateCampaignModel
         {
             Name = parameters.Name,
-            Description = parameters.Description ?? string.Empty
+            Description = parameters.Description
         };
 
         // Convert ID string to ContentReference
@@ -190,7 +189,7 @@ internal class UpdateCampaignParameters
     public string? Name { get; set; }
 
     /// <summary>
-    /// Omitting this sends an empty string to the service, as mapped in UpdateCampaignAsync.
+    /// Omitting this sends null to the service, which keeps the existing description.
     /// </summary>
     [Description("Optional. The new campaign description. Leave empty to keep existing.")]
     public string? Description { get; set; }

@@ -9,11 +9,9 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 using EPiServer.Commerce.Marketing;
-using EPiServer.Commerce.Marketing.Extensions;
 using EPiServer.Core;
 using Microsoft.AspNetCore.Http;
 using Optimizely.Commerce.Mark.Core;
-using Optimizely.Commerce.Mark.Core.Extensions;
 using Optimizely.Commerce.Mark.Core.Model;
 using Optimizely.Commerce.Mark.Core.Security;
 using Optimizely.Opal.Tools;
@@ -134,7 +132,7 @@ internal class UpdatePromotionTool(
     /// </summary>
     private async Task<PromotionResponseModel?> UpdatePromotionAsync(UpdatePromotionParameters parameters)
     {
-        // All four values are passed through as given, including nulls. Unlike the campaign tool,
+        // All four values are passed through as given, including nulls. As in the campaign tool,
         // Description is not defaulted to an empty string.
         var updateModel = new UpdatePromotionModel
         {

@@ -5,7 +5,7 @@
  * looked up by full name, short name, then content-type display or localized name. Create and
  * update copy request-model values onto content by matching property names through reflection and
  * convert them when types differ. Property descriptions come in two forms: from a live promotion
- * with current values and dotted paths, or from a type with underscore paths, which
+ * with current values, or from a type; both use underscore paths, which
  * UpdatePromotionDynamicAsync walks back to set nested values.
  */
 using EPiServer;
@@ -418,7 +418,7 @@ internal class DefaultPromotionService : IPromotionService
         {
             throw new ArgumentException("Promotion type cannot be null or empty.", nameof(promotionType));
         }
-        var properties = GetPromotionType(promotionType).ModelType.GetProperties();
+        var properties = GetPromotionType(Uri.UnescapeDataString(promotionType)).ModelType.GetProperties();
         var requiredProperties = new List<PropertyInfo>();
         foreach (var property in properties)
         {
@@ -779,9 +779,9 @@ internal class DefaultPromotionService : IPromotionService
             // Skip system properties
             if (IsSystemProperty(propName)) continue;
 
-            // Nested paths are joined with a dot, for example Discount.Amount; CollectProperties
-            // and SetPropertyByPath use an underscore instead.
-            var fullPath = string.IsNullOrEmpty(parentPath) ? propName : $"{parentPath}.{propName}";
+            // Nested paths are joined with an underscore, for example Discount_Amount, as
+            // CollectProperties writes them and SetPropertyByPath reads them.
+            var fullPath = string.IsNullOrEmpty(parentPath) ? propName : $"{parentPath}_{propName}";
             var propType = prop.PropertyType;
             var value = prop.GetValue(instance);
 

@@ -3,9 +3,12 @@
  * what it was, which coupon brought it and how much it saved, with the kinds of discount and reward
  * named as the callers name them.
  */
+using System.Text.Json.Serialization;
+
 namespace EPiServer.Commerce.Marketing;
 
 /// <summary>What a promotion takes off: a percentage, an amount, or whole items for free.</summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum DiscountType
 {
     PercentageDiscount,
@@ -14,6 +17,7 @@ public enum DiscountType
 }
 
 /// <summary>How the saving of an applied promotion was given.</summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum RewardType
 {
     Percentage,
