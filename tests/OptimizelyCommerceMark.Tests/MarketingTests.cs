@@ -105,8 +105,11 @@ public class MarketingTests(SiteFixture site)
         Assert.True(promotion.GetProperty("hasRedemptionLimits").GetBoolean());
         Assert.Contains("Condition_Amount", Names(promotion.GetProperty("properties"), "path"));
 
-        var (_, hidden) = await site.CallAsync("promotion_detail", new { identifier = "VIP Preview 25% Off" });
-        Assert.Equal(404, Code(hidden));
+        foreach (var hidden in new[] { "VIP Preview 25% Off", "No Such Promotion", "99999" })
+        {
+            var (_, body) = await site.CallAsync("promotion_detail", new { identifier = hidden });
+            Assert.Equal(404, Code(body));
+        }
     }
 
     [Fact]

@@ -15,6 +15,8 @@ public static class MarketingServiceCollectionExtensions
 {
     public static IServiceCollection AddCommerceMarketing(this IServiceCollection services)
     {
+        // Replaces the content core's registration of the store, so the campaign root exists as
+        // soon as the store does (the tools read it statically).
         services.AddSingleton(sp =>
         {
             var store = ActivatorUtilities.CreateInstance<ContentStore>(sp);
