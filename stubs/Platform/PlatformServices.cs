@@ -16,6 +16,7 @@ public static class PlatformServiceCollectionExtensions
         services.AddSingleton<IPrincipalAccessor, PrincipalAccessor>();
         services.AddCommerceOrders();
         services.AddContentPlatform();
+        services.AddCommerceMarketing();
         return services;
     }
 }
