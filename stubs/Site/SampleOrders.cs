@@ -128,9 +128,9 @@ internal static class SampleOrders
         var backorder = Order("PO1011", dan, "US", day.AddDays(2), OrderStatus.InProgress,
             Ship(OrderShipmentStatus.AwaitingInventory, Standard, ("SKU-OXFORD-BLUE-L", 1m)));
         Save(repository, backorder);
-        var backordered = backorder.Forms.First().Shipments.First();
+        var backordered = (Shipment)backorder.Forms.First().Shipments.First();
         var keys = services.GetRequiredService<OperationKeySerializer>();
-        ((IShipmentInventory)backordered).AddOperationKeys(backordered.LineItems.First(),
+        backordered.AddOperationKeys(backordered.LineItems.First(),
             [keys.Serialize(InventoryRequestType.Backorder, new InventoryChange { CatalogEntryCode = "SKU-OXFORD-BLUE-L", WarehouseCode = Warehouse, BackorderRequestedChange = 1m })]);
         Save(repository, backorder);
 

@@ -55,7 +55,6 @@ namespace EPiServer.Commerce.Order
     {
         string? ReturnComment { get; set; }
         ReturnFormStatus Status { get; set; }
-        int? OriginalOrderFormId { get; set; }
     }
 
     public interface IShipment
@@ -75,7 +74,6 @@ namespace EPiServer.Commerce.Order
     public interface IShipmentInventory
     {
         IEnumerable<string> GetOperationKeys(ILineItem lineItem);
-        void AddOperationKeys(ILineItem lineItem, IEnumerable<string> operationKeys);
     }
 
     public interface ILineItem
@@ -132,7 +130,6 @@ namespace EPiServer.Commerce.Order
 
     public interface IOrderNote
     {
-        int? OrderNoteId { get; }
         string? Title { get; set; }
         string? Detail { get; set; }
         string? Type { get; set; }

@@ -25,8 +25,6 @@ namespace Mediachase.Commerce.Orders
 
         public string Name { get; }
 
-        public static IReadOnlyList<OrderStatus> RegisteredStatuses => All;
-
         public static bool TryParse(string? name, out OrderStatus status)
         {
             status = All.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))!;
