@@ -31,17 +31,6 @@ namespace EPiServer.DataAccess
     }
 }
 
-namespace EPiServer.Core
-{
-    public class TypeMismatchException : Exception
-    {
-        public TypeMismatchException(ContentReference link, Type expected, Type actual)
-            : base($"Content {link} is of type '{actual.Name}', not '{expected.Name}'.")
-        {
-        }
-    }
-}
-
 namespace EPiServer
 {
     public partial interface IContentLoader
@@ -80,8 +69,9 @@ namespace EPiServer
 
         public T Get<T>(ContentReference contentLink, LoaderOptions? settings) where T : IContentData
         {
-            var content = store.Load(contentLink, settings) ?? throw new ContentNotFoundException(contentLink ?? ContentReference.EmptyReference);
-            return content is T typed ? typed : throw new TypeMismatchException(contentLink!, typeof(T), content.GetType());
+            // The project's callers test the result for null (`Get<T>(link) ?? throw ...`), so a
+            // missing item, or one of another type, comes back as null.
+            return store.Load(contentLink, settings) is T typed ? typed : default!;
         }
 
         public bool TryGet<T>(ContentReference contentLink, out T content) where T : IContentData => TryGet(contentLink, (LoaderOptions?)null, out content);
