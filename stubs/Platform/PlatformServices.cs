@@ -15,6 +15,7 @@ public static class PlatformServiceCollectionExtensions
         services.AddHttpContextAccessor();
         services.AddSingleton<IPrincipalAccessor, PrincipalAccessor>();
         services.AddContentPlatform();
+        services.AddPricingPlatform();
         return services;
     }
 }

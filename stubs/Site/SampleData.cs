@@ -15,6 +15,7 @@ internal static partial class SampleData
         markets.Add(Market("SE", "Sweden", "SEK", ["sv", "en"], ["SWE"], enabled: true, extraCurrencies: ["EUR"]));
         markets.Add(Market("UK", "United Kingdom", "GBP", ["en"], ["GBR"], enabled: false));
         SeedCatalog(services);
+        SeedPrices(services);
     }
 
     private static MarketImpl Market(string id, string name, string currency, string[] languages, string[] countries, bool enabled, string[]? extraCurrencies = null) => new(new MarketId(id))

@@ -12,7 +12,6 @@ using System.Security.Claims;
 using EPiServer.Commerce.Catalog.ContentTypes;
 using EPiServer.Commerce.Catalog.Linking;
 using EPiServer.Core;
-using EPiServer.Core.Internal;
 using EPiServer.DataAccess;
 using EPiServer.ServiceLocation;
 using EPiServer.Logging;
@@ -21,7 +20,6 @@ using Mediachase.Commerce;
 using Mediachase.Commerce.Catalog;
 using Mediachase.Commerce.Markets;
 using Mediachase.Commerce.Pricing;
-using Mediachase.Commerce.Security;
 using Optimizely.Commerce.Mark.Core.Model.Pricing;
 using Optimizely.Commerce.Mark.Core.Model.Security;
 using Optimizely.Commerce.Mark.Core.Security;
@@ -234,7 +232,7 @@ internal class DefaultPricingService : IPricingService
 
         // Get item type and product code
         var itemType = GetItemType(entry);
-        // ProductCode is filled only for variants whose parent link is a product; see
+        // ProductCode is filled only for variants that are variations of a product; see
         // GetProductCode.
         var productCode = GetProductCode(entry);
 
@@ -2379,15 +2377,15 @@ internal class DefaultPricingService : IPricingService
     }
 
     /// <summary>
-    /// Only variants get a product code. The content at the variant's parent link is loaded, and
-    /// its code is returned only if it is a product; otherwise the result is null.
+    /// Only variants get a product code: that of the first product the variant is a variation of
+    /// (its parent link is its category, not the product); otherwise the result is null.
     /// </summary>
     private string GetProductCode(EntryContentBase entry)
     {
         // For variants, get parent product code
         if (entry is VariationContent variation)
         {
-            var parent = _contentLoader.Get<IContent>(variation.ParentLink) as ProductContent;
+            var parent = _relationRepository.GetParents<ProductVariation>(variation.ContentLink).Select(r => _contentLoader.Get<IContent>(r.Parent)).OfType<ProductContent>().FirstOrDefault();
             return parent?.Code;
         }
 
