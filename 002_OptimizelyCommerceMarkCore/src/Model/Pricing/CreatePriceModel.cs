@@ -4,24 +4,30 @@
  * MinQuantity at 0. AllowDuplicates is set by the confirm step only, so it is kept out of JSON.
  */
 using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 
 namespace Optimizely.Commerce.Mark.Core.Model.Pricing;
 
 public class CreatePriceModel
 {
+    [Required]
     [Description("Required. Item code (SKU) of a variant, package or dynamic package.")]
     public string ItemCode { get; set; } = string.Empty;
 
+    [Required]
     [Description("Required. Market id as configured in the site (e.g. 'US').")]
     public string MarketId { get; set; } = string.Empty;
 
+    [Required]
     [Description("Required. Currency code supported by the market (e.g. 'USD').")]
     public string Currency { get; set; } = string.Empty;
 
+    [Required]
     [Description("Required. Price amount.")]
     public decimal Price { get; set; }
 
+    [Required]
     [Description("Required. Start date, 'yyyy-MM-dd' or 'yyyy-MM-dd HH:mm'.")]
     public string ValidFrom { get; set; } = string.Empty;
 

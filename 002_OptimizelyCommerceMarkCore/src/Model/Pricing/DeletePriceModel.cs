@@ -4,11 +4,13 @@
  * in the (market-filtered) listing.
  */
 using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
 
 namespace Optimizely.Commerce.Mark.Core.Model.Pricing;
 
 public class DeletePriceModel
 {
+    [Required]
     [Description("Required. Item code (SKU).")]
     public string ItemCode { get; set; } = string.Empty;
 

@@ -5,11 +5,13 @@
  * was given.
  */
 using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
 
 namespace Optimizely.Commerce.Mark.Core.Model.Pricing;
 
 public class UpdatePriceModel
 {
+    [Required]
     [Description("Required. Item code (SKU).")]
     public string ItemCode { get; set; } = string.Empty;
 
