@@ -16,6 +16,7 @@ internal static partial class SampleData
         markets.Add(Market("UK", "United Kingdom", "GBP", ["en"], ["GBR"], enabled: false));
         SeedCatalog(services);
         SeedPrices(services);
+        SeedMarketing(services);
     }
 
     private static MarketImpl Market(string id, string name, string currency, string[] languages, string[] countries, bool enabled, string[]? extraCurrencies = null) => new(new MarketId(id))
