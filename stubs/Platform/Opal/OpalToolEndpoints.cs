@@ -72,7 +72,7 @@ public static class OpalToolEndpoints
             name = tool.Name,
             description = tool.Method.GetCustomAttribute<DescriptionAttribute>()?.Description ?? string.Empty,
             parameters = parameterType?.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .Where(p => p.CanWrite)
+                .Where(p => p.CanWrite && p.GetCustomAttribute<System.Text.Json.Serialization.JsonIgnoreAttribute>() is null)
                 .Select(p => new
                 {
                     name = options.PropertyNamingPolicy?.ConvertName(p.Name) ?? p.Name,
