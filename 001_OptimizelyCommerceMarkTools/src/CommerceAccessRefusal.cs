@@ -4,6 +4,7 @@
 using Microsoft.AspNetCore.Http;
 using Optimizely.Commerce.Mark.Core.Security;
 using Optimizely.Commerce.Mark.Tools.Catalog;
+using Optimizely.Commerce.Mark.Tools.Orders;
 using Optimizely.Opal.Tools;
 
 namespace Optimizely.Commerce.Mark.Tools;
@@ -19,22 +20,6 @@ internal static class CommerceAccessRefusal
     public static IResult ForProblem(CommerceAccessDeniedException exception) =>
         Results.Problem(exception.Message, statusCode: StatusCodes.Status403Forbidden, title: "Forbidden");
 
-    public static IslandResponse ForIsland(CommerceToolRefusal refusal, string title) => new()
-    {
-        Type = "error",
-        Configuration =
-        {
-            Islands =
-            [
-                new Island
-                {
-                    Fields =
-                    [
-                        new IslandField { Name = "key", Label = "Title", Type = "string", Value = title, Hidden = true },
-                        new IslandField { Name = "message", Label = "Error", Type = "string", Value = refusal.Detail },
-                    ],
-                },
-            ],
-        },
-    };
+    public static IslandResponse ForIsland(CommerceToolRefusal refusal, string title) =>
+        OrderIslandResponses.Error(title, refusal.Detail);
 }

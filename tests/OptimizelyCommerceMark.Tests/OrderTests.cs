@@ -160,7 +160,7 @@ public class OrderTests(SiteFixture site)
 
         var confirm = new { orderNumber = "PO1007", returnReason = Text(fields[3], "value"), lineItemsJson = Text(fields[4], "value") };
         (status, body) = await site.CallAsync("order_return_init", confirm, callback: "ConfirmReturnAsync");
-        Assert.Equal((200, "Return initialized for order PO1007 with status Pending. Returned SKU-LINEN-BEIGE-M x 2."), (status, Text(body, "message")));
+        Assert.Equal((200, "Return initialized for order PO1007 with status AwaitingStockReturn. Returned SKU-LINEN-BEIGE-M x 2."), (status, Text(body, "message")));
         var detail = await DetailAsync("PO1007");
         Assert.Equal(0m, detail.GetProperty("lineItems")[0].GetProperty("returnableQuantity").GetDecimal());
         Assert.Contains(detail.GetProperty("notes").EnumerateArray(), n => Text(n, "title").StartsWith("Return initialized"));

@@ -67,6 +67,8 @@ namespace EPiServer.Commerce.Order
                     }
                 }
                 foreach (var note in purchaseOrder.Notes.Cast<OrderNote>().Where(n => n.OrderNoteId is null)) note.OrderNoteId = ++_lastNoteId;
+                // Saving runs the return workflow: a pending return goes on to await its stock.
+                foreach (var returnForm in purchaseOrder.ReturnForms.Where(f => f.Status == ReturnFormStatus.Pending)) returnForm.Status = ReturnFormStatus.AwaitingStockReturn;
                 purchaseOrder.Modified = DateTime.UtcNow;
                 _orders[purchaseOrder.OrderGroupId] = purchaseOrder.Copy();
             }
