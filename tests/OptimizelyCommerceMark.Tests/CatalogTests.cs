@@ -120,15 +120,21 @@ public class CatalogJobTests(SiteFixture site)
     [Fact]
     public async Task RemoveArchivesAnEntryOutOfSearchAndLookups()
     {
-        var (_, island) = await site.CallAsync("catalog_content_remove", new { code = "SKU-BLOUSE-RED-S" });
+        var (_, created) = await site.CallAsync("catalog_content_create", new { parentCode = "womens", contentType = "FashionProduct", name = "Silk Scarf" });
+        var (_, product) = await site.ConfirmAsync("catalog_content_create", created);
+        var code = product.GetProperty("contents")[0].GetProperty("code").GetString()!;
+        async Task<IEnumerable<string?>> SearchAsync() =>
+            (await site.CallAsync("catalog_content_search", new { query = "silk" })).Body.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("code").GetString());
+        Assert.Contains(code, await SearchAsync());
+
+        var (_, island) = await site.CallAsync("catalog_content_remove", new { code });
         Assert.Equal("ARCHIVE", island.Field("actionType"));
         var (status, body) = await site.ConfirmAsync("catalog_content_remove", island);
         Assert.Equal(200, status);
         Assert.False(body.GetProperty("isPermanentDelete").GetBoolean());
 
-        var (_, search) = await site.CallAsync("catalog_content_search", new { query = "blouse" });
-        Assert.Equal(["P-BLOUSE"], search.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("code").GetString()));
-        (status, _) = await site.CallAsync("catalog_content_detail", new { code = "SKU-BLOUSE-RED-S" });
+        Assert.DoesNotContain(code, await SearchAsync());
+        (status, _) = await site.CallAsync("catalog_content_detail", new { code });
         Assert.Equal(404, status);
     }
 }

@@ -15,6 +15,7 @@ public class GraphTests(SiteFixture site)
         var (status, body) = await site.CallAsync("com_graph_schema", new { });
         Assert.Equal(200, status);
         Assert.Contains("ContentWhereInput", body.GetString());
+        Assert.Equal(body.GetString(), cache.Get<string>("GraphQLSchema"));
 
         // A second call inside the cache time answers from the cache, without asking the index.
         cache.Set("GraphQLSchema", "cached schema");
@@ -54,10 +55,11 @@ public class GraphTests(SiteFixture site)
         Assert.StartsWith("SKU-OXFORD", Assert.Single(Codes(variants)));
         Assert.True(variants.GetProperty("items")[0].GetProperty("PricePerMarket").GetArrayLength() > 0);
 
-        var shirts = await CatalogQueryAsync(new { name = "oxford shirt", contentType = "ProductContent" });
-        var product = shirts.GetProperty("items")[0];
-        var children = await CatalogQueryAsync(new { parentId = product.GetProperty("ContentLink").GetProperty("Id").GetInt32().ToString() });
-        Assert.All(Codes(children), code => Assert.StartsWith("SKU-OXFORD", code));
+        var node = (await CatalogQueryAsync(new { code = "mens-shirts", contentType = "NodeContent" })).GetProperty("items")[0];
+        var nodeId = node.GetProperty("ContentLink").GetProperty("Id").GetInt32();
+        var children = await CatalogQueryAsync(new { parentId = nodeId.ToString() });
+        Assert.Contains("P-OXFORD", Codes(children));
+        Assert.All(children.GetProperty("items").EnumerateArray(), i => Assert.Equal(nodeId, i.GetProperty("ParentLink").GetProperty("Id").GetInt32()));
 
         // A quote in a value stays inside its string literal.
         Assert.Equal(0, (await CatalogQueryAsync(new { name = "say \"hi\"" })).GetProperty("total").GetInt32());
@@ -69,7 +71,12 @@ public class GraphTests(SiteFixture site)
         Assert.Equal(0, (await CatalogQueryAsync(new { name = "Graph Cardigan" })).GetProperty("total").GetInt32());
         var (_, island) = await site.CallAsync("catalog_content_create", new { parentCode = "mens", contentType = "FashionProduct", name = "Graph Cardigan" });
         await site.ConfirmAsync("catalog_content_create", island);
-        Assert.Equal(1, (await CatalogQueryAsync(new { name = "Graph Cardigan" })).GetProperty("total").GetInt32());
+        var created = (await CatalogQueryAsync(new { name = "Graph Cardigan" })).GetProperty("items")[0];
+
+        (_, island) = await site.CallAsync("catalog_content_move", new { code = created.GetProperty("Code").GetString(), newParentCode = "womens" });
+        await site.ConfirmAsync("catalog_content_move", island);
+        var moved = (await CatalogQueryAsync(new { name = "Graph Cardigan" })).GetProperty("items")[0];
+        Assert.NotEqual(created.GetProperty("ParentLink").GetProperty("Id").GetInt32(), moved.GetProperty("ParentLink").GetProperty("Id").GetInt32());
     }
 
     [Fact]

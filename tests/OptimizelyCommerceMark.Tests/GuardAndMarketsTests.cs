@@ -22,9 +22,10 @@ public class GuardAndMarketsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task DiscoveryListsToolsWithParameters()
+    public async Task RegistrationServesEveryToolWithItsParameters()
     {
         var discovery = JsonSerializer.Deserialize<JsonElement>(await site.CreateClient().GetStringAsync("/discovery"));
+        Assert.Equal(42, discovery.GetProperty("functions").GetArrayLength());
         var markets = discovery.GetProperty("functions").EnumerateArray().Single(f => f.GetProperty("name").GetString() == "commerce_list_market");
         Assert.Contains(markets.GetProperty("parameters").EnumerateArray(), p => p.GetProperty("name").GetString() == "currency");
     }

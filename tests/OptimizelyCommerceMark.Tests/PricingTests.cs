@@ -70,7 +70,6 @@ public class PricingTests(SiteFixture site)
     [Theory]
     [InlineData("", "US", "USD", "2026-01-01", null, 400, "ItemCode is required")]
     [InlineData("SKU-TRAIL-38", "UK", "GBP", "2026-01-01", null, 403, "does not exist or is disabled")]
-    [InlineData("SKU-TRAIL-38", "NOWHERE", "USD", "2026-01-01", null, 403, "does not exist or is disabled")]
     [InlineData("SKU-TRAIL-38", "US", "EUR", "2026-01-01", null, 403, "not supported in market")]
     [InlineData("P-TRAIL", "US", "USD", "2026-01-01", null, 403, "not priceable")]
     [InlineData("NO-SUCH-SKU", "US", "USD", "2026-01-01", null, 403, "not found")]

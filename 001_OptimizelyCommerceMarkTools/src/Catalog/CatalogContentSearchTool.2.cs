@@ -8,6 +8,7 @@
  */
 using System.Security.Claims;
 using Mediachase.Commerce.Catalog;
+using Mediachase.Commerce.Inventory;
 using Mediachase.Commerce.Pricing;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;

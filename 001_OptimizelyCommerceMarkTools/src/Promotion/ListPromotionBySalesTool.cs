@@ -11,6 +11,7 @@ using EPiServer;
 using EPiServer.Commerce.Marketing;
 using EPiServer.Commerce.Marketing.Internal;
 using EPiServer.Core;
+using Mediachase.Commerce.Customers;
 using Microsoft.AspNetCore.Http;
 using Optimizely.Commerce.Mark.Core.Model.Security;
 using Optimizely.Commerce.Mark.Core.Security;

@@ -418,6 +418,7 @@ internal class DefaultPromotionService : IPromotionService
         {
             throw new ArgumentException("Promotion type cannot be null or empty.", nameof(promotionType));
         }
+        // The tool percent-escapes the name (a display name has spaces), so it is unescaped here.
         var properties = GetPromotionType(Uri.UnescapeDataString(promotionType)).ModelType.GetProperties();
         var requiredProperties = new List<PropertyInfo>();
         foreach (var property in properties)
