@@ -103,6 +103,16 @@ public class CatalogJobTests(SiteFixture site)
         var versions = (await DetailAsync("P-TRAIL")).GetProperty("versions").EnumerateArray().ToList();
         Assert.Contains(versions, v => v.GetProperty("language").GetString() == "sv" && v.GetProperty("status").GetString() == "Checked Out" && v.GetProperty("isCommonDraft").GetBoolean());
         Assert.Contains(versions, v => v.GetProperty("language").GetString() == "sv" && v.GetProperty("status").GetString() == "Published");
+
+        // A lone value for a list property is one entry; a meta field holds one value, so Remove is refused.
+        (_, island) = await site.CallAsync("catalog_content_update", new { code = "P-LINEN", mode = "Replace", additionalProperties = new { Tags = "summer" } });
+        await site.ConfirmAsync("catalog_content_update", island);
+        var draft = (await DetailAsync("P-LINEN")).GetProperty("versions").EnumerateArray().First(v => v.GetProperty("status").GetString() == "Checked Out").GetProperty("contentLink").GetString();
+        (_, body) = await site.CallAsync("catalog_content_detail", new { contentLink = draft });
+        Assert.Equal("[\"summer\"]", body.GetProperty("contentDetail").GetProperty("additionalProperties").GetProperty("Tags").GetRawText());
+        (_, island) = await site.CallAsync("catalog_content_update", new { code = "P-LINEN", mode = "Remove", additionalProperties = new { brand = "Contoso" } });
+        (_, body) = await site.ConfirmAsync("catalog_content_update", island);
+        Assert.Equal("Failed", Assert.Single(body.GetProperty("propertyResults").EnumerateArray()).GetProperty("outcome").GetString());
     }
 
     [Fact]

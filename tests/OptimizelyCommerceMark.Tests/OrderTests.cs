@@ -157,6 +157,9 @@ public class OrderTests(SiteFixture site)
         (status, var body) = await site.CallAsync("order_return_init", tooMany, callback: "ConfirmReturnAsync");
         Assert.Equal(400, status);
         Assert.Contains("exceeds the available return quantity 2", Text(body, "message"));
+        var twice = new { orderNumber = "PO1007", returnReason = "Damaged", lineItemsJson = "[{\"lineItemCode\":\"SKU-LINEN-BEIGE-M\",\"quantity\":2},{\"lineItemCode\":\"SKU-LINEN-BEIGE-M\",\"quantity\":2}]" };
+        (status, _) = await site.CallAsync("order_return_init", twice, callback: "ConfirmReturnAsync");
+        Assert.Equal(400, status);
 
         var confirm = new { orderNumber = "PO1007", returnReason = Text(fields[3], "value"), lineItemsJson = Text(fields[4], "value") };
         (status, body) = await site.CallAsync("order_return_init", confirm, callback: "ConfirmReturnAsync");

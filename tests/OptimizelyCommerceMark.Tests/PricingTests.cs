@@ -191,6 +191,10 @@ public class PricingTests(SiteFixture site)
         Assert.Contains("required fields: Currency", body.GetProperty("message").GetString());
         Assert.Equal(400, (await site.CallAsync("price_bulk_update", new { selectionMode = "Import", csvData = "x" })).Status);
 
+        // With no currency the market's records of every currency are updated.
+        var (_, anyCurrency) = await site.CallAsync("price_bulk_update", new Dictionary<string, string>(fields) { ["currency"] = "" }, callback: "ConfirmBulkUpdateAsync");
+        Assert.Contains("1 succeeded, 0 failed", anyCurrency.GetProperty("message").GetString());
+
         // Confirmed in a disabled market, each item fails on its own.
         fields["marketId"] = "UK";
         var (_, done) = await site.CallAsync("price_bulk_update", fields, callback: "ConfirmBulkUpdateAsync");

@@ -129,11 +129,12 @@ internal sealed class CatalogLanguageEditability
         var properties = type.GetProperties(BindingFlags.Instance | BindingFlags.Public);
         foreach (var property in properties)
         {
-            var attribute = property.GetCustomAttributes(typeof(CultureSpecificAttribute), inherit: true)
+            var attribute = Attribute.GetCustomAttributes(property, typeof(CultureSpecificAttribute), inherit: true)
                 .OfType<CultureSpecificAttribute>()
                 .FirstOrDefault();
             // An attribute that is present but reports IsCultureSpecific false does not count;
-            // inherit: true also picks up attributes declared on base properties.
+            // Attribute.GetCustomAttributes with inherit: true also picks up attributes declared on
+            // the base declaration of an overridden property.
             if (attribute is not null && attribute.IsCultureSpecific)
             {
                 specific.Add(property.Name);

@@ -1223,11 +1223,16 @@ internal class DefaultCatalogContentService(
 
         try
         {
-            // Only Append has its own path. Every other mode writes the converted value as a
-            // replacement.
+            // Append has its own path and Remove is refused, as a meta field holds one value.
+            // Replace writes the converted value.
             if (model.ModeFor(name) == PropertyWriteMode.Append)
             {
                 AppendToMetaField(field, name, value, outcomes);
+                return true;
+            }
+
+            if (RefuseAppend(name, model, outcomes))
+            {
                 return true;
             }
 
@@ -1634,9 +1639,9 @@ internal class DefaultCatalogContentService(
     }
 
     /// <summary>
-    /// A lone string yields an empty collection of the target type. For a list, null items and
-    /// items that convert to null are skipped, and every other item is converted to the element
-    /// type and added.
+    /// A lone string is taken as a list of one entry. For a list, null items and items that
+    /// convert to null are skipped, and every other item is converted to the element type and
+    /// added.
     /// </summary>
     private static object ConvertToItemCollection(object value, Type targetType)
     {
@@ -1644,7 +1649,7 @@ internal class DefaultCatalogContentService(
         object collection = Activator.CreateInstance(targetType)!;
         if (value is string)
         {
-            return collection;
+            value = new[] { value };
         }
 
         if (value is IEnumerable enumerable)

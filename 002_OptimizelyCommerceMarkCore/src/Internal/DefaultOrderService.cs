@@ -1451,6 +1451,10 @@ internal class DefaultOrderService : IOrderService
         }
 
         var allocations = new List<(IShipment OriginalShipment, ILineItem LineItem, decimal Quantity, string Code)>();
+        // What a line still has to give within this request: a code listed twice draws on one
+        // availability, not on the full quantity each time.
+        decimal StillAvailable(IShipment shipment, ILineItem lineItem) => GetAvailableReturnQuantity(order, shipment, lineItem)
+            - allocations.Where(a => a.OriginalShipment == shipment && a.LineItem == lineItem).Sum(a => a.Quantity);
         foreach (var requested in model.LineItems)
         {
             // Requested codes match ignoring case, and the first match's spelling of the code is
@@ -1469,7 +1473,7 @@ internal class DefaultOrderService : IOrderService
 
             var code = matchingLines[0].LineItem.Code;
             // The available quantity for a code is the sum across every shipment that carries it.
-            var availableQuantity = matchingLines.Sum(x => GetAvailableReturnQuantity(order, x.Shipment, x.LineItem));
+            var availableQuantity = matchingLines.Sum(x => StillAvailable(x.Shipment, x.LineItem));
             if (availableQuantity <= decimal.Zero)
             {
                 return new ReturnInitResult
@@ -1513,7 +1517,7 @@ internal class DefaultOrderService : IOrderService
             foreach (var source in matchingLines)
             {
                 if (remainingQuantity <= decimal.Zero) break;
-                var sourceAvailableQuantity = GetAvailableReturnQuantity(order, source.Shipment, source.LineItem);
+                var sourceAvailableQuantity = StillAvailable(source.Shipment, source.LineItem);
                 if (sourceAvailableQuantity <= decimal.Zero) continue;
 
                 var allocatedQuantity = Math.Min(sourceAvailableQuantity, remainingQuantity);

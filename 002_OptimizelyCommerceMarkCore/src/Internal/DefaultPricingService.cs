@@ -1347,12 +1347,13 @@ internal class DefaultPricingService : IPricingService
             throw new InvalidOperationException($"Market '{model.MarketId}' does not exist or is disabled");
         }
 
-        // Matching looks at market and currency only. Every record there receives the same
+        // Matching looks at market and currency only, and an empty currency matches any, as in
+        // HasMatchingPrice. Every record there receives the same
         // overrides, whatever its sale type, quantity or dates. Example: three EUR records in one
         // market with MinQuantity 0, 10 and 50, and a model Price of 9.99, all end up at 9.99.
         var matchingPrices = existingPrices
             .Where(p => p.MarketId == market.MarketId
-                && p.UnitPrice.Currency.CurrencyCode.Equals(model.Currency, StringComparison.OrdinalIgnoreCase))
+                && (string.IsNullOrWhiteSpace(model.Currency) || p.UnitPrice.Currency.CurrencyCode.Equals(model.Currency, StringComparison.OrdinalIgnoreCase)))
             .ToList();
 
         // An item with no record in that market and currency fails instead of getting a new
@@ -2048,9 +2049,9 @@ internal class DefaultPricingService : IPricingService
                     new PriceFilter());
                 priceValues.AddRange(marketPrices);
             }
-            else
+            else if (string.IsNullOrEmpty(filter.MarketId))
             {
-                // Get prices for ALL markets, one market at a time
+                // Get prices for ALL markets, one market at a time; an unknown market gets none
                 foreach (var market in markets)
                 {
                     var marketPrices = _priceService.GetPrices(

@@ -163,7 +163,7 @@ internal class DefaultPromotionService : IPromotionService
         }
 
         var originalRef = new ContentReference(id);
-        var original = _contentRepository.Get<PromotionData>(originalRef);
+        var original = _contentRepository.TryGet<PromotionData>(originalRef, out var promotion) ? promotion : null;
         // ParentLink is read through ?. before the null check, so a missing promotion doesn't
         // throw here and the target campaign defaults to the original's own parent.
         var campaignLink = original?.ParentLink;
@@ -838,7 +838,7 @@ internal class DefaultPromotionService : IPromotionService
     /// </summary>
     private static string GetFriendlyTypeName(Type type)
     {
-        if (type.IsGenericType)
+        if (type.IsGenericType && Nullable.GetUnderlyingType(type) == null)
         {
             var typeName = type.Name.Split('`')[0];
             var genericArgs = string.Join(", ", type.GetGenericArguments().Select(GetFriendlyTypeName));

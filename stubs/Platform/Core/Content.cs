@@ -95,7 +95,7 @@ namespace EPiServer.Core
         public Type PropertyValueType => _property.PropertyType;
 
         public bool IsLanguageSpecific =>
-            _property.GetCustomAttributes(typeof(CultureSpecificAttribute), true).OfType<CultureSpecificAttribute>().Any(a => a.IsCultureSpecific);
+            Attribute.GetCustomAttributes(_property, typeof(CultureSpecificAttribute), true).OfType<CultureSpecificAttribute>().Any(a => a.IsCultureSpecific);
 
         public object? Value
         {
