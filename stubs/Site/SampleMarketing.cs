@@ -59,7 +59,7 @@ internal static partial class SampleData
             return link;
         }
 
-        var summer = Campaign<SalesCampaign>("Summer Sale", "SUMMER", true, ["US", "SE"], new(2025, 6, 1), new(2025, 8, 31), c => c.RevenueGoal = 50000m);
+        var summer = Campaign<SalesCampaign>("Summer Sale", "SUMMER", true, ["US", "SE"], new(2025, 6, 1), new(2025, 8, 31, 23, 59, 0), c => c.RevenueGoal = 50000m);
         Promotion<BuyQuantityGetFreeItems>(summer, "Buy 3 Shirts Get 1 Free", 1, 42, p =>
         {
             p.Condition.Items = [codes.GetContentLink("mens-shirts")];

@@ -37,6 +37,9 @@ public class CatalogJobTests(SiteFixture site)
 
         var (_, nodes) = await site.CallAsync("catalog_content_types_list", new { baseType = "Node" });
         Assert.Equal("FashionNode", Assert.Single(nodes.GetProperty("types").EnumerateArray()).GetProperty("name").GetString());
+
+        var (status, _) = await site.CallAsync("catalog_content_types_list", new { baseType = "entry" });
+        Assert.Equal(400, status);
     }
 
     [Fact]

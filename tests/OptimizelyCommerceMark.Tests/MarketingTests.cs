@@ -58,6 +58,8 @@ public class MarketingTests(SiteFixture site)
         var (_, summer) = await site.CallAsync("campaign_filter", new { validFrom = "2025-06-01", validUntil = "2025-10-01" });
         Assert.Equal(["Summer Sale"], Names(summer.GetProperty("campaigns")));
         Assert.Equal(1, summer.GetProperty("withheldCount").GetInt32());
+        var (_, endingThatDay) = await site.CallAsync("campaign_filter", new { validUntil = "2025-08-31" });
+        Assert.Contains("Summer Sale", Names(endingThatDay.GetProperty("campaigns")));
 
         var (status, _) = await site.CallAsync("campaign_filter", new { markets = new[] { "nowhere" } });
         Assert.Equal(404, status);
@@ -93,6 +95,8 @@ public class MarketingTests(SiteFixture site)
 
         var (_, swedishActive) = await site.CallAsync("promotion_filter", new { markets = new[] { "SE" }, isActive = true, name = "Spend" });
         Assert.Equal(["Spend 1000 Get 15% Off"], Names(swedishActive.GetProperty("promotions")));
+        var (_, endingThatDay) = await site.CallAsync("promotion_filter", new { validUntil = "2025-08-31" });
+        Assert.Contains("Buy 3 Shirts Get 1 Free", Names(endingThatDay.GetProperty("promotions")));
     }
 
     [Fact]

@@ -218,8 +218,8 @@ internal class CatalogContentRemoveTool
             return preparation;
         }
 
-        // Stays null when no identifier is set or the lookup throws. RemovalTarget.From then
-        // yields an empty target, and the island shows blank details.
+        // Stays null when no identifier is set. RemovalTarget.From then yields an empty target,
+        // and the island shows blank details.
         object? details = null;
         try
         {
@@ -234,10 +234,15 @@ internal class CatalogContentRemoveTool
                 details = _catalogContentService.GetContentByCode(parameters.Code);
             }
         }
+        catch (CommerceAccessDeniedException ex)
+        {
+            return CommerceAccessRefusal.ForCatalog(ex);
+        }
         catch (Exception ex)
         {
-            // The confirmation is still shown, just without the item's details.
+            // No confirmation is offered for an item whose details could not be read.
             CatalogToolLog.Failed(_logger, "catalog_content_remove", ex);
+            return CreateErrorResponse($"Error reading the item: {ex.Message}", StatusCodes.Status500InternalServerError, ex.ToString());
         }
 
         CatalogToolLog.ContentProperties(_logger, "catalog_content_remove", "offered to remove", details);

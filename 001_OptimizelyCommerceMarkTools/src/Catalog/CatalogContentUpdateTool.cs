@@ -1219,10 +1219,10 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
 
     /// <summary>
     /// Parsed case-insensitively, so the listing in the confirmation and every value written later
-    /// are decided by the same rule.
+    /// are decided by the same rule. A number is no mode name, so "1" is refused.
     /// </summary>
     private static PropertyWriteMode? ParseMode(string? mode) =>
-        Enum.TryParse<PropertyWriteMode>(mode, ignoreCase: true, out var parsed) ? parsed : null;
+        !int.TryParse(mode, out _) && Enum.TryParse<PropertyWriteMode>(mode, ignoreCase: true, out var parsed) ? parsed : null;
 
     /// <summary>
     /// Accepted case-insensitively, so the value the model actually sent and the value it echoes

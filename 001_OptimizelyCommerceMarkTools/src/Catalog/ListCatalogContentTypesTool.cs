@@ -2,8 +2,8 @@
  * Answers an assistant's request for creatable catalog content types. The guard authorizes the
  * call first. The tool then reads every type from the content type service, and BaseType swaps
  * that set for the catalog, node or entry subset. The result is projected to Name/FullName pairs
- * inside a 200 response. An empty full set returns a 404 problem, and an unknown BaseType returns
- * the full set unchanged. Every outcome is logged through CatalogToolLog under the same tool name.
+ * inside a 200 response. An empty full set returns a 404 problem, and an unknown BaseType a 400
+ * problem. Every outcome is logged through CatalogToolLog under the same tool name.
  */
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -76,7 +76,7 @@ internal class ListCatalogContentTypesTool
         }
 
         // String switch matching is case-sensitive and ordinal, so "entry" or "ENTRY" goes to the
-        // default branch.
+        // default branch and is refused.
         switch (parameters.BaseType)
         {
             case "Catalog":
@@ -88,13 +88,10 @@ internal class ListCatalogContentTypesTool
             case "Entry":
                 allTypes = _contentTypesService.GetAllEntryTypes();
                 break;
-            // The service's own type objects are returned here rather than a
-            // ListContentTypesResponse, so callers get a different shape in this case.
             default:
-                _logger.Succeeded(ToolNames.CatalogContentTypesToolName,
-                    $"BaseType '{parameters.BaseType}' is not one of Catalog/Node/Entry; returned all " +
-                    $"{allTypes.Count()} type(s) unfiltered");
-                return allTypes;
+                var unknownBaseType = $"BaseType '{parameters.BaseType}' is not one of 'Catalog', 'Node' or 'Entry'.";
+                _logger.Rejected(ToolNames.CatalogContentTypesToolName, StatusCodes.Status400BadRequest, unknownBaseType);
+                return Results.Problem(unknownBaseType, statusCode: StatusCodes.Status400BadRequest);
         }
 
         // FullName falls back to Name when null. A type without a namespace therefore still has a

@@ -152,9 +152,9 @@ internal class CampaignFilterTool
 
         if (DateTime.TryParse(parameters.ValidUntil, out var validUntil))
         {
-            // Inclusive bound on the end date. A date-only value parses to midnight, so with
-            // "2024-12-31" a campaign ending at 18:00 that day is not kept.
-            campaigns = campaigns.Where(c => c.ValidUntil <= validUntil);
+            // Inclusive bound on the end date. A date-only value parses to midnight and stands for
+            // the whole day, so with "2024-12-31" a campaign ending at 18:00 that day is kept.
+            campaigns = campaigns.Where(c => validUntil.TimeOfDay == TimeSpan.Zero ? c.ValidUntil < validUntil.AddDays(1) : c.ValidUntil <= validUntil);
         }
 
         // Access is decided over the whole filtered set.

@@ -178,10 +178,10 @@ internal class PromotionFilterTool(
 
         if (DateTime.TryParse(parameters.ValidUntil, out DateTime validUntil))
         {
-            // A date-only value parses to midnight at the start of that day. With ValidUntil
-            // "2024-12-31", a campaign ending at 2024-12-31 15:00 is later than the bound and is
-            // excluded.
-            campaigns = campaigns.Where(c => c.ValidUntil <= validUntil);
+            // A date-only value parses to midnight at the start of that day and stands for the
+            // whole day. With ValidUntil "2024-12-31", a campaign ending at 2024-12-31 15:00 is
+            // kept.
+            campaigns = campaigns.Where(c => validUntil.TimeOfDay == TimeSpan.Zero ? c.ValidUntil < validUntil.AddDays(1) : c.ValidUntil <= validUntil);
         }
 
         // Apply the access-rights read check before fetching child promotions: promotions of campaigns the
