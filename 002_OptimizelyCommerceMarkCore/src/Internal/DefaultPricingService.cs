@@ -1348,9 +1348,9 @@ internal class DefaultPricingService : IPricingService
         }
 
         // Matching looks at market and currency only, and an empty currency matches any, as in
-        // HasMatchingPrice. Every record there receives the same
-        // overrides, whatever its sale type, quantity or dates. Example: three EUR records in one
-        // market with MinQuantity 0, 10 and 50, and a model Price of 9.99, all end up at 9.99.
+        // HasMatchingPrice. Every record there receives the same overrides, whatever its sale
+        // type, quantity or dates. Example: three EUR records in one market with MinQuantity 0,
+        // 10 and 50, and a model Price of 9.99, all end up at 9.99.
         var matchingPrices = existingPrices
             .Where(p => p.MarketId == market.MarketId
                 && (string.IsNullOrWhiteSpace(model.Currency) || p.UnitPrice.Currency.CurrencyCode.Equals(model.Currency, StringComparison.OrdinalIgnoreCase)))
