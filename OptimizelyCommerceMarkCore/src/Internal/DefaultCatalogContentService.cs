@@ -206,11 +206,11 @@ internal class DefaultCatalogContentService(
         IContent parentContent = GetParentContent(parentLink);
         EntryContentBase? entryParent = null;
         if (typeof(EntryContentBase).IsAssignableFrom(contentType.ModelType)
-            && parentContent is EntryContentBase entryLink)
+            && parentContent is EntryContentBase entry)
         {
-            EnsureEntryParentIsAllowed(contentType.ModelType, entryLink);
-            entryParent = entryLink;
-            parentLink = entryLink.ParentLink;
+            EnsureEntryParentIsAllowed(contentType.ModelType, entry);
+            entryParent = entry;
+            parentLink = entry.ParentLink;
             parentContent = GetParentContent(parentLink);
         }
 
@@ -470,15 +470,15 @@ internal class DefaultCatalogContentService(
             SetText(nameof(model.Name), model.Name, () => writableContent.Name, text => writableContent.Name = text, model, outcomes);
         }
 
-        // The && order means that when the language editability refuses, RefuseAppend is never
+        // The && order means that when the language editability refuses, RefuseUnlessReplace is never
         // asked. A refused date therefore gets exactly one outcome.
-        if (model.StartPublish.HasValue && !editability.Refuses(nameof(model.StartPublish), outcomes) && !RefuseAppend(nameof(model.StartPublish), model, outcomes))
+        if (model.StartPublish.HasValue && !editability.Refuses(nameof(model.StartPublish), outcomes) && !RefuseUnlessReplace(nameof(model.StartPublish), model, outcomes))
         {
             writableContent.StartPublish = model.StartPublish.Value;
             outcomes.Add(Model.PropertyUpdateResult.Updated(nameof(model.StartPublish)));
         }
 
-        if (model.StopPublish.HasValue && !editability.Refuses(nameof(model.StopPublish), outcomes) && !RefuseAppend(nameof(model.StopPublish), model, outcomes))
+        if (model.StopPublish.HasValue && !editability.Refuses(nameof(model.StopPublish), outcomes) && !RefuseUnlessReplace(nameof(model.StopPublish), model, outcomes))
         {
             writableContent.StopPublish = model.StopPublish.Value;
             outcomes.Add(Model.PropertyUpdateResult.Updated(nameof(model.StopPublish)));
@@ -543,7 +543,7 @@ internal class DefaultCatalogContentService(
     /// Refuses an append or a removal against a property that holds one indivisible value — a number,
     /// a boolean, a date — and returns true when it has.
     /// </summary>
-    private static bool RefuseAppend(string name, UpdateCatalogContentModel model, List<Model.PropertyUpdateResult> outcomes)
+    private static bool RefuseUnlessReplace(string name, UpdateCatalogContentModel model, List<Model.PropertyUpdateResult> outcomes)
     {
         // Replace is the only mode accepted. Append and Remove each record a Failed outcome naming
         // the mode, and the method returns true so the caller writes nothing.
@@ -653,14 +653,14 @@ internal class DefaultCatalogContentService(
         }
 
         // A catalog's currency is a single value rather than a list, so it cannot be appended to.
-        if (!string.IsNullOrEmpty(model.DefaultCurrency) && !RefuseAppend(nameof(model.DefaultCurrency), model, outcomes))
+        if (!string.IsNullOrEmpty(model.DefaultCurrency) && !RefuseUnlessReplace(nameof(model.DefaultCurrency), model, outcomes))
         {
             catalog.DefaultCurrency = model.DefaultCurrency;
             outcomes.Add(Model.PropertyUpdateResult.Updated(nameof(model.DefaultCurrency)));
         }
 
         // IsPrimary is a bool?, so an explicit false is written just as true is.
-        if (model.IsPrimary.HasValue && !RefuseAppend(nameof(model.IsPrimary), model, outcomes))
+        if (model.IsPrimary.HasValue && !RefuseUnlessReplace(nameof(model.IsPrimary), model, outcomes))
         {
             catalog.IsPrimary = model.IsPrimary.Value;
             outcomes.Add(Model.PropertyUpdateResult.Updated(nameof(model.IsPrimary)));
@@ -673,7 +673,7 @@ internal class DefaultCatalogContentService(
     }
 
     /// <summary>
-    /// <see cref="RefuseAppend"/> runs first, so an appended or removed unit is refused for the right
+    /// <see cref="RefuseUnlessReplace"/> runs first, so an appended or removed unit is refused for the right
     /// reason rather than failing the unit check.
     /// </summary>
     private static void SetBaseUnit(string? requested, string name, IReadOnlyList<string> allowed, Action<string> apply, UpdateCatalogContentModel model, List<Model.PropertyUpdateResult> outcomes)
@@ -683,7 +683,7 @@ internal class DefaultCatalogContentService(
             return;
         }
 
-        if (RefuseAppend(name, model, outcomes))
+        if (RefuseUnlessReplace(name, model, outcomes))
         {
             return;
         }
@@ -1231,7 +1231,7 @@ internal class DefaultCatalogContentService(
                 return true;
             }
 
-            if (RefuseAppend(name, model, outcomes))
+            if (RefuseUnlessReplace(name, model, outcomes))
             {
                 return true;
             }
@@ -1309,10 +1309,10 @@ internal class DefaultCatalogContentService(
     private static List<object?> MergedItems(object? existing, object? addition)
     {
         List<object?> merged = new();
-        HashSet<string?> seenLinks = new(StringComparer.OrdinalIgnoreCase);
+        HashSet<string?> seenEntries = new(StringComparer.OrdinalIgnoreCase);
         foreach (string? entry in EntriesOf(existing).Concat(EntriesOf(addition)))
         {
-            if (seenLinks.Add(entry))
+            if (seenEntries.Add(entry))
             {
                 merged.Add(entry);
             }
@@ -2459,11 +2459,11 @@ internal class DefaultCatalogContentService(
                 return true;
             }
 
-            if (TryLoadContent(child, null, out CatalogContentBase? entry)
-                && entry.Name.Contains(name, StringComparison.OrdinalIgnoreCase)
-                && MatchesRequestedType(entry, contentType))
+            if (TryLoadContent(child, null, out CatalogContentBase? content)
+                && content.Name.Contains(name, StringComparison.OrdinalIgnoreCase)
+                && MatchesRequestedType(content, contentType))
             {
-                state.Record(entry);
+                state.Record(content);
             }
         }
 
