@@ -44,7 +44,7 @@ per-item rights matter."
         OpalToolContext context)
     {
         // Raw Graph results carry no AccessRights/Classification, so there is nothing to filter them by.
-        // The management-area role is the only gate this pass; per-item rights need a catalog/marketing source.
+        // The management-area role is the only gate; per-item rights need a catalog/marketing source.
         var refusal = (await _guard.AuthorizeAsync<GraphQueryTool>(context)).Refusal;
         // A non-null Refusal value returns before any Graph request is made, so a refused caller
         // never reaches the client.
@@ -52,11 +52,9 @@ per-item rights matter."
 
         try
         {
-            var graphQLQuery = parameters.GraphQLQuery;
             // The query text is forwarded exactly as the assistant wrote it, with no validation or
             // rewriting here.
-            var result = await _graphApiClient.ExecuteGraphQueryAsync(graphQLQuery, context.CancellationToken);
-            return result;
+            return await _graphApiClient.ExecuteGraphQueryAsync(parameters.GraphQLQuery, context.CancellationToken);
         }
         catch (Exception ex)
         {

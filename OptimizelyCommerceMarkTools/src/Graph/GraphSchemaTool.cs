@@ -81,7 +81,7 @@ Example query:
         OpalToolContext context)
     {
         // Raw Graph results carry no AccessRights/Classification, so there is nothing to filter them by.
-        // The management-area role is the only gate this pass; per-item rights need a catalog/marketing source.
+        // The management-area role is the only gate; per-item rights need a catalog/marketing source.
         var refusal = (await _guard.AuthorizeAsync<GraphSchemaTool>(context)).Refusal;
         // Authorization runs before the cache lookup, so a cached schema is still never returned
         // to a caller the guard refuses.
@@ -95,16 +95,14 @@ Example query:
         // kept.
         if (schema is null)
         {
-            var graphQLQuery = GetSchema();
             try
             {
                 // The stopwatch times only the Graph round trip, not the cache check or the Set.
                 var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-                schema = await _graphApiClient.ExecuteGraphQueryAsync(graphQLQuery, context.CancellationToken);
+                schema = await _graphApiClient.ExecuteGraphQueryAsync(GetSchema(), context.CancellationToken);
                 stopwatch.Stop();
-                var elapsed = stopwatch.ElapsedMilliseconds;
                 // Writes a line such as 'GraphQL schema request time: 850 ms' to console output.
-                Console.WriteLine($"GraphQL schema request time: {elapsed} ms");
+                Console.WriteLine($"GraphQL schema request time: {stopwatch.ElapsedMilliseconds} ms");
 
                 // Set with a TimeSpan uses an expiration relative to now. The entry drops four
                 // hours after it was stored, however often it is read in between.

@@ -37,10 +37,9 @@ internal class GetMarketsTool
         if (refusal is not null)
             return refusal;
 
-        var markets = _marketService.GetAllMarkets();
         // The filters are chained lazily on this sequence and only run when ToList is called
         // below.
-        var filteredQuery = markets.AsEnumerable();
+        var filteredQuery = _marketService.GetAllMarkets().AsEnumerable();
 
         // When IsEnabledOnly is false no filter is added, so disabled markets are included by
         // default.

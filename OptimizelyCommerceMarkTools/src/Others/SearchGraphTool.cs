@@ -52,10 +52,8 @@ internal class SearchGraphTool
         {
             // The query text is used exactly as given. When the argument is not set, the property
             // initializer leaves it as the empty string rather than null.
-            var query = parameters.Query;
-
             // The cancellation token from the tool context is forwarded to the Graph call.
-            return await _graphApiClient.ExecuteGraphQueryAsync(query, context.CancellationToken);
+            return await _graphApiClient.ExecuteGraphQueryAsync(parameters.Query, context.CancellationToken);
         }
         catch (Exception ex)
         {
