@@ -1204,7 +1204,7 @@ internal class DefaultOrderService : IOrderService
         }
 
         // Sum the backorder this shipment has already requested for the line.
-        if (shipment is not IShipmentInventory restored)
+        if (shipment is not IShipmentInventory shipmentInventory)
         {
             // A shipment that does not implement IShipmentInventory has no operation keys to read,
             // so the line fails.
@@ -1215,10 +1215,10 @@ internal class DefaultOrderService : IOrderService
         // added up. For example, backorder keys of 1 and 2 give 3, which passes only when the
         // purchasable quantity is at least 3.
         var asked = 0m;
-        foreach (var operationKey in restored.GetOperationKeys(lineItem))
+        foreach (var operationKey in shipmentInventory.GetOperationKeys(lineItem))
         {
-            if (_operationKeySerializer.TryDeserialize(operationKey, out var query, out var change) &&
-                query == InventoryRequestType.Backorder)
+            if (_operationKeySerializer.TryDeserialize(operationKey, out var requestType, out var change) &&
+                requestType == InventoryRequestType.Backorder)
             {
                 asked += change.BackorderRequestedChange;
             }
@@ -1920,7 +1920,7 @@ internal class DefaultOrderService : IOrderService
         "Owner",
         "Name",
         "OrderFormId",
-        "MarkPreHoldStatus"
+        PreHoldStatusPropertyKey
     };
 
     internal static Dictionary<string, object?>? ExtractCustomProperties(Hashtable? properties)
@@ -2051,7 +2051,7 @@ internal class DefaultOrderService : IOrderService
         var market = _marketService.GetMarket(order.MarketId);
 
         // The market id, noting whether the market's prices include tax.
-        var catalogInformation = market.PricesIncludeTax
+        var marketDescription = market.PricesIncludeTax
             ? order.MarketId.Value + " (price includes tax)."
             : order.MarketId.Value + " (price excludes tax).";
 
@@ -2073,7 +2073,7 @@ internal class DefaultOrderService : IOrderService
             Modified = order.Modified ?? order.Created,
             ExpirationDate = order.ExpirationDate,
             Currency = currency.CurrencyCode,
-            Market = catalogInformation,
+            Market = marketDescription,
             CustomerId = order.CustomerId,
             CustomerName = ResolveCustomerName(order),
             CustomerEmail = ResolveCustomerEmail(order),
@@ -2289,10 +2289,10 @@ internal class DefaultOrderService : IOrderService
         // The shipment total is items plus shipping, and shipping tax is added only when the
         // order's prices exclude tax. Example: items 50, shipping 5 and tax 1 give 56 when prices
         // exclude tax and 55 when they include it.
-        var shippingCost = shippingTotals.ItemsTotal + shippingTotals.ShippingCost;
+        var shipmentTotal = shippingTotals.ItemsTotal + shippingTotals.ShippingCost;
         if (!order.PricesIncludeTax)
         {
-            shippingCost += shippingTotals.ShippingTax;
+            shipmentTotal += shippingTotals.ShippingTax;
         }
 
         return new Model.Orders.ShipmentModel
@@ -2312,7 +2312,7 @@ internal class DefaultOrderService : IOrderService
             ItemsTotal = shippingTotals.ItemsTotal.Amount,
             ShippingCost = shippingTotals.ShippingCost.Amount,
             ShippingTax = shippingTotals.ShippingTax.Amount,
-            ShipmentTotal = shippingCost.Amount
+            ShipmentTotal = shipmentTotal.Amount
         };
     }
 
@@ -2346,9 +2346,9 @@ internal class DefaultOrderService : IOrderService
 
         var payments = order.Forms?.SelectMany(f => f.Payments).ToList() ?? new List<EPiServer.Commerce.Order.IPayment>();
 
-        var paymentName = payments.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p.CustomerName));
-        if (paymentName is not null)
-            return paymentName.CustomerName;
+        var namedPayment = payments.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p.CustomerName));
+        if (namedPayment is not null)
+            return namedPayment.CustomerName;
 
         var address = payments.Select(p => p.BillingAddress).FirstOrDefault(a => a is not null);
         if (address is not null)
