@@ -265,9 +265,7 @@ namespace Optimizely.Commerce.Mark.Tools.Catalog
         private static object Reject(int statusCode, string reason, string title)
         {
             CatalogToolLog.Rejected(_logger, "catalog_content_link", statusCode, reason);
-            // Results.Problem takes its status code as a nullable int, hence the cast.
-            var status = (int?)statusCode;
-            return Results.Problem(reason, statusCode: status, title: title);
+            return Results.Problem(reason, statusCode: statusCode, title: title);
         }
     }
 

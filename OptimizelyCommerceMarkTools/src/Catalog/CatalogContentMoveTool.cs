@@ -698,11 +698,9 @@ namespace Optimizely.Commerce.Mark.Tools.Catalog
                 // A single null element discards the whole payload, e.g. a list of one object and
                 // a null yields no targets, so MoveListed refuses the batch instead of moving part
                 // of it.
-                IReadOnlyList<MoveTarget> parsed = targets.Contains(null!)
+                return targets.Contains(null!)
                     ? Array.Empty<MoveTarget>()
                     : new List<MoveTarget>(targets.OfType<MoveTarget>());
-
-                return parsed;
             }
             catch (JsonException)
             {
@@ -921,7 +919,7 @@ namespace Optimizely.Commerce.Mark.Tools.Catalog
                                     // The list title counts items after deduplication, e.g.
                                     // "Confirm Move 3 items".
                                     Name = "key", Label = "Title", Type = "string",
-                                    Value = $"Confirm Move {ItemCount(items.Count)}", Hidden = true
+                                    Value = $"{ConfirmationTitle} {ItemCount(items.Count)}", Hidden = true
                                 },
                                 new()
                                 {

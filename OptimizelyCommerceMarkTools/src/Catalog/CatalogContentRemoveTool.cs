@@ -212,10 +212,10 @@ internal class CatalogContentRemoveTool
         // May write a link resolved from Name into parameters.ContentLink before the lookup below
         // reads it. A non-null result is a ready 400 or 404 response for an ambiguous or unmatched
         // name.
-        var preparation = ResolveItemIdentifier(parameters);
-        if (preparation is not null)
+        var identifierError = ResolveItemIdentifier(parameters);
+        if (identifierError is not null)
         {
-            return preparation;
+            return identifierError;
         }
 
         // Stays null when no identifier is set. RemovalTarget.From then yields an empty target,
@@ -406,12 +406,12 @@ internal class CatalogContentRemoveTool
             return CreateErrorResponse(message, StatusCodes.Status400BadRequest);
         }
 
-        var unresolved = CatalogIdentifierResolution.NotFoundMessage(
+        var notFound = CatalogIdentifierResolution.NotFoundMessage(
             refusal,
             "Check the spelling, or pass its Code or ContentLink if you have one.",
             "catalog content");
-        CatalogToolLog.Rejected(_logger, "catalog_content_remove", StatusCodes.Status404NotFound, unresolved);
-        return CreateErrorResponse(unresolved, StatusCodes.Status404NotFound);
+        CatalogToolLog.Rejected(_logger, "catalog_content_remove", StatusCodes.Status404NotFound, notFound);
+        return CreateErrorResponse(notFound, StatusCodes.Status404NotFound);
     }
 
     /// <summary>
@@ -461,7 +461,7 @@ internal class CatalogContentRemoveTool
     private static string UnresolvedMessage(
         IReadOnlyList<string> unresolved,
         IReadOnlyList<(string Entry, CatalogContentResolution Resolution)> ambiguous,
-        int named)
+        int namedCount)
     {
         var problems = new List<string>();
         if (unresolved.Count > 0)
@@ -476,7 +476,7 @@ internal class CatalogContentRemoveTool
             problems.Add($"{ambiguous.Count} matched more than one item: {CappedList(ambiguous.Select(a => DescribeAmbiguousEntry(a.Entry, a.Resolution)).ToList(), ListedMissing)}");
         }
 
-        return $"{unresolved.Count + ambiguous.Count} of the {named} items named could not be resolved, so " +
+        return $"{unresolved.Count + ambiguous.Count} of the {namedCount} items named could not be resolved, so " +
                $"nothing was offered for removal. {string.Join(" ", problems)} Each entry must be a catalog " +
                "code, a content link, or a name that matches exactly one item. Use 'catalog_content_search' to " +
                "narrow an ambiguous name down to a code, or drop the entries and call again with the items that exist.";

@@ -284,7 +284,7 @@ internal class CatalogContentUpdateTool
     /// confirmation island; nothing is written here. The steps run in a fixed order: authorize,
     /// resolve a name, validate, branch on ApplyTo, find the content, dry-run, then confirm.
     /// </summary>
-    [OpalTool(null, Name = "catalog_content_update")]
+    [OpalTool(Name = "catalog_content_update")]
     [Description(@"Updates one language version of existing catalog content (Catalog, Node/Category, Product or Variant).
 The change is saved as a DRAFT and is never published.
 
@@ -842,7 +842,7 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
     /// Names the entries that could not be resolved, so the caller can fix the call instead of
     /// discovering later that part of a batch had no effect.
     /// </summary>
-    private static string UnresolvedMessage(IReadOnlyList<string> unresolved, int named)
+    private static string UnresolvedMessage(IReadOnlyList<string> unresolved, int namedCount)
     {
         // Example: 13 of 40 entries unresolved lists the first ten quoted, adds "and 3 more", and
         // opens with "13 of the 40 items named". The count uses the raw named list, duplicates
@@ -851,7 +851,7 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
         var rest = unresolved.Count - listed.Count;
         var shown = rest > 0 ? $"{string.Join(", ", listed)} and {rest} more" : string.Join(", ", listed);
 
-        return $"{unresolved.Count} of the {named} items named could not be found, so nothing was " +
+        return $"{unresolved.Count} of the {namedCount} items named could not be found, so nothing was " +
             $"changed: {shown}. Each entry must be a catalog code or a content link; a name is not " +
             "enough. Check them, or drop them and call again with the items that exist.";
     }
@@ -1078,14 +1078,14 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
 
         // Checked up front: each mode is listed per property in the confirmation, so a value that is
         // not a write mode is reported at once rather than reaching the user as a choice they can make.
-        foreach (var (property, named) in parameters.PropertyModes ?? new Dictionary<string, string>())
+        foreach (var (property, mode) in parameters.PropertyModes ?? new Dictionary<string, string>())
         {
             // Every entry is checked, including one keyed to a property the call does not change,
             // so a bad value never appears as a choice in the confirmation.
-            if (ParseMode(named) is null)
+            if (ParseMode(mode) is null)
             {
                 return UpdateErrorResponse(
-                    $"PropertyModes['{property}'] is '{named}', which is not a write mode. Use 'Replace' or 'Append'.",
+                    $"PropertyModes['{property}'] is '{mode}', which is not a write mode. Use 'Replace' or 'Append'.",
                     StatusCodes.Status400BadRequest);
             }
         }
@@ -1153,7 +1153,7 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
             !ContentReference.IsNullOrEmpty(parameters.ContentLink) ||
                 !string.IsNullOrWhiteSpace(parameters.Code),
             null,
-            requested => parameters.ContentLink = requested,
+            link => parameters.ContentLink = link,
             ResolutionError,
             (parameters.CurrentName, "CurrentName"));
     }
@@ -1301,7 +1301,7 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
                 // "False", which bool.TryParse reads back.
                 if (paramValue is ContentReference contentRef) valueString = contentRef.ToFormattedString();
                 else if (paramValue is IDictionary dictionary) valueString = JsonSerializer.Serialize(dictionary, dictionary.GetType());
-                else if (paramValue is System.Collections.IEnumerable enumerable and not string) valueString = JsonSerializer.Serialize(paramValue, paramValue.GetType());
+                else if (paramValue is System.Collections.IEnumerable and not string) valueString = JsonSerializer.Serialize(paramValue, paramValue.GetType());
                 else valueString = paramValue.ToString() ?? "";
             }
 

@@ -46,11 +46,10 @@ internal class OrderFilterTool
         {
             // If binding yields null, an empty model is used so the service always receives an
             // instance. With every filter unset, this is the plain listing of recent orders.
-            var result = await _orderService.FilterOrdersAsync(parameters ?? new OrderFilterModel());
             // The result is passed through without reshaping, so fields such as totalCount,
             // hasMore and nextStartIndex named in the description have to come from the service
             // result.
-            return result;
+            return await _orderService.FilterOrdersAsync(parameters ?? new OrderFilterModel());
         }
         catch (Exception ex)
         {

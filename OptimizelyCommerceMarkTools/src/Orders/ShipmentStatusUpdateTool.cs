@@ -239,7 +239,7 @@ internal class ShipmentStatusUpdateTool
 
         // The statuses differ, so each shipment is listed. With seven shipments, the first five
         // appear followed by ' and 2 more'.
-        var entries = shipments.Select(s => $"Shipment {DescribeShipmentById(s)}: {s.Status ?? "unknown"}").ToList();
+        var entries = shipments.Select(s => $"Shipment {DescribeShipment(s)}: {s.Status ?? "unknown"}").ToList();
         var shown = entries.Take(MaxNamedShipmentsShown).ToList();
         var remaining = entries.Count - shown.Count;
         return string.Join(", ", shown) + (remaining > 0 ? $" and {remaining} more" : string.Empty);
@@ -249,7 +249,7 @@ internal class ShipmentStatusUpdateTool
     /// The shipment's address name for display; falls back to its ID so the entry still
     /// identifies the shipment when the address has no name.
     /// </summary>
-    private static string DescribeShipmentById(ShipmentModel shipment)
+    private static string DescribeShipment(ShipmentModel shipment)
     {
         return string.IsNullOrWhiteSpace(shipment.ShippingAddressName)
             ? shipment.ShipmentId.ToString()
@@ -286,7 +286,7 @@ internal class ShipmentStatusUpdateTool
             // Every intermediate status runs its fulfillment side effects on the way through,
             // so the dialog has to say what the user is agreeing to, not just the end status.
             var path = $"{currentStatus} → {string.Join(" → ", intermediate)} → {targetStatus}";
-            var passes = intermediate.Count == 1 ? intermediate[0] : string.Join(" and ", intermediate);
+            var passDescription = intermediate.Count == 1 ? intermediate[0] : string.Join(" and ", intermediate);
             return
             [
                 new IslandField { Name = "transitionPath", Label = "Steps that will be applied", Type = "string", Value = path },
@@ -295,7 +295,7 @@ internal class ShipmentStatusUpdateTool
                     Name = "transitionWarning",
                     Label = "Intermediate steps",
                     Type = "string",
-                    Value = $"This will walk through {passes} before reaching {targetStatus}. Each step runs its fulfillment side effects (inventory release, picklist, completion)."
+                    Value = $"This will walk through {passDescription} before reaching {targetStatus}. Each step runs its fulfillment side effects (inventory release, picklist, completion)."
                 }
             ];
         }
@@ -373,7 +373,7 @@ internal class ShipmentStatusUpdateTool
 
         // The label is built from the parsed IDs, not from matched shipments, so an ID the order
         // lacks still appears, shown by its number.
-        var descriptions = namedIds.Select(id => DescribeShipment(order, id)).ToList();
+        var descriptions = namedIds.Select(id => DescribeShipmentById(order, id)).ToList();
         if (descriptions.Count == 1)
         {
             return "shipment " + descriptions[0];
@@ -387,7 +387,7 @@ internal class ShipmentStatusUpdateTool
         return $"{descriptions.Count} shipments ({entries})";
     }
 
-    private static string DescribeShipment(OrderDetailModel? order, int shipmentId)
+    private static string DescribeShipmentById(OrderDetailModel? order, int shipmentId)
     {
         // The first shipment with a matching ID is used. A missing shipment or a blank address
         // name falls back to the number.

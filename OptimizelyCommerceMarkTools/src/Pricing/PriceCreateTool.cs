@@ -162,7 +162,7 @@ class PriceCreateTool
         IEnumerable<PriceEntryModel> duplicatePrices)
     {
         // Build island fields
-        var island = new List<IslandField>
+        var fields = new List<IslandField>
         {
             new IslandField {
                 // The hidden key field carries the dialog title, and its wording changes when
@@ -204,7 +204,7 @@ class PriceCreateTool
 
             // Added only when overlaps exist, and placed after the title and before the value
             // fields.
-            island.Add(new IslandField
+            fields.Add(new IslandField
             {
                 Name = "duplicateWarning",
                 Label = "⚠️ Duplicate Price Warning",
@@ -216,7 +216,7 @@ class PriceCreateTool
         // These fields echo the request. Null strings become empty and a missing sale type shows
         // as "AllCustomers". Numbers use two decimals in the invariant culture, so a MinQuantity
         // of 5 displays as "5.00".
-        island.AddRange([
+        fields.AddRange([
             new IslandField {
                 Name = "itemCode",
                 Label = "Item Code (SKU)",
@@ -273,7 +273,7 @@ class PriceCreateTool
             }
         ]);
 
-        var response = new IslandResponse
+        return new IslandResponse
         {
             Configuration =
             {
@@ -283,7 +283,7 @@ class PriceCreateTool
                     {
                         // The dialog shows the field list assembled above, in the order it was
                         // built.
-                        Fields = island,
+                        Fields = fields,
                         Actions =
                         [
                             new IslandAction
@@ -300,8 +300,6 @@ class PriceCreateTool
                 ]
             }
         };
-
-        return response;
     }
 
     /// <summary>
@@ -310,7 +308,7 @@ class PriceCreateTool
     /// </summary>
     private static IslandResponse BuildErrorIsland(string title, string message)
     {
-        var response = new IslandResponse
+        return new IslandResponse
         {
             Configuration =
             {
@@ -327,7 +325,5 @@ class PriceCreateTool
                 ]
             }
         };
-
-        return response;
     }
 }

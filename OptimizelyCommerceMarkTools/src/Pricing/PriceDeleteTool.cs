@@ -276,7 +276,7 @@ internal class PriceDeleteTool(
         var marketDisplay = selectedPrice.MarketName ?? selectedPrice.MarketId;
         var itemCode = selectedPrice.ItemCode;
 
-        var isLandField = new List<IslandField>
+        var fields = new List<IslandField>
         {
             new()
             {
@@ -379,7 +379,7 @@ internal class PriceDeleteTool(
                 [
                     new()
                     {
-                        Fields = isLandField,
+                        Fields = fields,
                         Actions =
                         [
                             new()

@@ -72,7 +72,6 @@ internal class PriceFilterTool(IPricingService pricingService, CommerceToolGuard
         };
 
         // The service result is returned without a null check or reshaping.
-        var result = await _pricingService.GetPricesByFilterAsync(filterModel);
-        return result;
+        return await _pricingService.GetPricesByFilterAsync(filterModel);
     }
 }
