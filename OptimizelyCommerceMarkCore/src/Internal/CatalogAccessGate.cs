@@ -84,12 +84,12 @@ internal sealed class CatalogAccessGate
         }
 
         // Missing content has no owner.
-        if (!_contentLoader.TryGet(contentLink!, CatalogLoaderOptions.For(null), out CatalogContentBase? owner))
+        if (!_contentLoader.TryGet(contentLink!, CatalogLoaderOptions.For(null), out CatalogContentBase? content))
         {
             return;
         }
 
-        EnsureCanRead(owner!.CatalogId);
+        EnsureCanRead(content!.CatalogId);
     }
 
     /// <summary>Throws <see cref="CommerceAccessDeniedException"/> when the identified catalog is denied.</summary>

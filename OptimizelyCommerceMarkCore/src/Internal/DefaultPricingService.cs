@@ -148,10 +148,10 @@ internal class DefaultPricingService : IPricingService
         var withheldCount = 0;
 
         // Get the Commerce root node
-        var catalogRef = _referenceConverter.GetRootLink();
+        var rootLink = _referenceConverter.GetRootLink();
 
         // Traverse catalogs to get all priceable items
-        foreach (var catalog in _contentLoader.GetChildren<CatalogContent>(catalogRef))
+        foreach (var catalog in _contentLoader.GetChildren<CatalogContent>(rootLink))
         {
             if (!_accessEvaluator.HasAccess(catalog, AccessLevel.Read))
             {
@@ -528,10 +528,10 @@ internal class DefaultPricingService : IPricingService
         // With AllowDuplicates set, the search is skipped and the duplicate list stays empty.
         if (!model.AllowDuplicates)
         {
-            var contentLink2 = _referenceConverter.GetContentLink(entry.Code);
+            var entryLink = _referenceConverter.GetContentLink(entry.Code);
             // Only records in the target market are candidates. A record in another market never
             // counts as a duplicate.
-            var existingPrices = _priceDetailService.List(contentLink2)
+            var existingPrices = _priceDetailService.List(entryLink)
                 .Where(p => p.MarketId == market.MarketId);
 
             // The requested sale type is parsed the same way the save will parse it, so the
@@ -752,7 +752,7 @@ internal class DefaultPricingService : IPricingService
 
         // MarketId is always kept from the original, so an update can never move a record to
         // another market.
-        var updatedPrice = new PriceValue
+        return new PriceValue
         {
             CatalogKey = catalogKey,
             MarketId = original.MarketId,
@@ -762,8 +762,6 @@ internal class DefaultPricingService : IPricingService
             ValidFrom = newValidFrom,
             ValidUntil = newValidUntil
         };
-
-        return updatedPrice;
     }
 
     /// <summary>
@@ -1285,7 +1283,7 @@ internal class DefaultPricingService : IPricingService
     {
         // An empty filter value matches anything. With both filters set, a record must match both
         // market and currency, each ignoring case.
-        var prices = _priceDetailService.List(contentLink).Cast<IPriceValue>();
+        var prices = _priceDetailService.List(contentLink);
 
         return prices.Any(p =>
             (string.IsNullOrWhiteSpace(model.MarketId) || p.MarketId.Value.Equals(model.MarketId, StringComparison.OrdinalIgnoreCase)) &&
@@ -1336,7 +1334,7 @@ internal class DefaultPricingService : IPricingService
         _accessEvaluator.EnsureAccess(entry, AccessLevel.Publish);
 
         var catalogKey = new CatalogKey(entry.Code);
-        var existingPrices = _priceDetailService.List(contentLink).Cast<IPriceValue>().ToList();
+        var existingPrices = _priceDetailService.List(contentLink).ToList();
 
         // Find ALL matching price records by market/currency
         var market = _marketService.GetMarket(new MarketId(model.MarketId));
@@ -1655,12 +1653,10 @@ internal class DefaultPricingService : IPricingService
     {
         // Only 'AllCustomers' is offered, although ParseCustomerPricing also accepts customer and
         // price group names.
-        var types = await Task.FromResult(new List<string>
+        return await Task.FromResult(new List<string>
         {
             "AllCustomers"
         });
-
-        return types;
     }
 
     /// <summary>

@@ -845,10 +845,10 @@ internal class DefaultPromotionService : IPromotionService
             return $"{typeName}<{genericArgs}>";
         }
 
-        var nullableType = Nullable.GetUnderlyingType(type);
-        if (nullableType != null)
+        var underlyingType = Nullable.GetUnderlyingType(type);
+        if (underlyingType != null)
         {
-            return $"{GetFriendlyTypeName(nullableType)}?";
+            return $"{GetFriendlyTypeName(underlyingType)}?";
         }
 
         return type.Name;
@@ -1231,31 +1231,31 @@ internal class DefaultPromotionService : IPromotionService
                 description = displayAttr?.Description;
             }
 
-            // ✅ IsRequired: presence of [Required] attribute
+            // IsRequired: presence of [Required] attribute
             bool isRequired = prop.GetCustomAttribute<RequiredAttribute>() != null;
 
-            // ✅ IsCollection: implements IEnumerable<T> and is not a string
+            // IsCollection: implements IEnumerable<T> and is not a string
             bool isCollection = (typeof(IEnumerable<>).IsAssignableFrom(propType)
             || propType.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>)))
             && propType != typeof(string);
 
-            // ✅ Range validation attributes
+            // Range validation attributes
             var rangeAttr = prop.GetCustomAttribute<RangeAttribute>();
             // Minimum and Maximum are passed through as the attribute holds them, without
             // conversion to the property's type.
             var minValue = rangeAttr?.Minimum;
             var maxValue = rangeAttr?.Maximum;
 
-            // ✅ StringLength validation attributes
+            // StringLength validation attributes
             var stringLengthAttr = prop.GetCustomAttribute<StringLengthAttribute>();
             // A StringLength maximum takes precedence over MaxLength.
             var maxLength = stringLengthAttr?.MaximumLength ?? prop.GetCustomAttribute<MaxLengthAttribute>()?.Length;
 
-            // ✅ DefaultValue attribute
+            // DefaultValue attribute
             var defaultValueAttr = prop.GetCustomAttribute<DefaultValueAttribute>();
             var defaultValue = defaultValueAttr?.Value;
 
-            // ✅ UIHint attribute
+            // UIHint attribute
             var uiHintAttr = prop.GetCustomAttribute<UIHintAttribute>();
             var uiHint = uiHintAttr?.UIHint;
 
