@@ -81,7 +81,7 @@ internal class CampaignFilterTool
 
         try
         {
-            var result = GetAllCampaigns(parameters);
+            var result = GetFilteredCampaigns(parameters);
 
             // Gives 404 only when nothing matched at all. If matches exist but all were withheld,
             // the answer is still 200 with an empty list, so the caller learns that something was
@@ -116,13 +116,11 @@ internal class CampaignFilterTool
         }
     }
 
-    private FilteredResult<object> GetAllCampaigns(CampaignFilterParameters parameters)
+    private FilteredResult<object> GetFilteredCampaigns(CampaignFilterParameters parameters)
     {
-        var campaignFolderRoot = GetCampaignFolderRoot();
-
         // Only direct children of type SalesCampaign are returned, so campaigns deeper in the tree
         // are not searched.
-        var campaigns = _contentLoader.GetChildren<SalesCampaign>(campaignFolderRoot);
+        var campaigns = _contentLoader.GetChildren<SalesCampaign>(GetCampaignFolderRoot());
 
         // Apply IsActive filter
         if (parameters.IsActive.HasValue)

@@ -68,8 +68,7 @@ internal class ClonePromotionTool
 
         // Nothing is validated here. The IDs are only shown in the island for the user to check
         // before confirming.
-        var island = CreateConfirmationIsland(parameters);
-        return island;
+        return CreateConfirmationIsland(parameters);
     }
 
     /// <summary>

@@ -35,12 +35,12 @@ internal class GetPromotionPropertiesTool(IPromotionService promotionService, Co
     public async Task<object> ExecuteAsync(GetPromotionPropertiesParameters parameters, OpalToolContext context)
     {
         // The guard is given this tool's type and is consulted before the service is touched.
-        var guard = await _guard.AuthorizeAsync<GetPromotionPropertiesTool>(context);
+        var authResult = await _guard.AuthorizeAsync<GetPromotionPropertiesTool>(context);
         // The refusal object goes back exactly as the guard produced it. GetCampaignTool, by
         // contrast, rewraps its refusal into a message, status code and error object.
-        if (guard.Refusal is not null)
+        if (authResult.Refusal is not null)
         {
-            return guard.Refusal;
+            return authResult.Refusal;
         }
 
         try

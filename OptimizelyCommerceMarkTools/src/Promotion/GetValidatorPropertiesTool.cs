@@ -29,8 +29,8 @@ internal class GetValidatorPropertiesTool(IPromotionService promotionService, Co
     [OpalAuthorization("OptiID")]
     public async Task<object> ExecuteAsync(GetValidatorPropertiesParameters parameters, OpalToolContext context)
     {
-        var guard = await _guard.AuthorizeAsync<GetValidatorPropertiesTool>(context);
-        if (guard.Refusal is { } refusal)
+        var authResult = await _guard.AuthorizeAsync<GetValidatorPropertiesTool>(context);
+        if (authResult.Refusal is { } refusal)
         {
             // A refusal keeps its status code and detail but drops its title.
             return new ValidatorPropertiesResponse { StatusCode = refusal.StatusCode, Message = refusal.Detail };
@@ -38,9 +38,9 @@ internal class GetValidatorPropertiesTool(IPromotionService promotionService, Co
 
         // Uri.EscapeDataString percent-escapes the name before the call, e.g. 'Buy Quantity Get
         // Free Items' reaches the service as 'Buy%20Quantity%20Get%20Free%20Items'.
-        var validatedPropertyPaths = await _promotionService.GetRequiredPropertiesAsync(Uri.EscapeDataString(parameters.PromotionType));
+        var validatedProperties = await _promotionService.GetRequiredPropertiesAsync(Uri.EscapeDataString(parameters.PromotionType));
 
-        if (validatedPropertyPaths is null || !validatedPropertyPaths.Any())
+        if (validatedProperties is null || !validatedProperties.Any())
         {
             return new ValidatorPropertiesResponse
             {
@@ -55,7 +55,7 @@ internal class GetValidatorPropertiesTool(IPromotionService promotionService, Co
         {
             StatusCode = (int)HttpStatusCode.OK,
             Message = "Validator properties retrieved successfully.",
-            Properties = validatedPropertyPaths.Select(p => p.Name).ToList()
+            Properties = validatedProperties.Select(p => p.Name).ToList()
         };
     }
 }

@@ -195,8 +195,7 @@ internal class PromotionFilterTool(
         foreach (var campaign in readableCampaigns.Items)
         {
             // Each readable campaign costs one child-content load.
-            IEnumerable<PromotionData> childPromotions = contentLoader.GetChildren<PromotionData>(campaign.ContentLink);
-            allPromotions.AddRange(childPromotions);
+            allPromotions.AddRange(contentLoader.GetChildren<PromotionData>(campaign.ContentLink));
         }
 
         return allPromotions;

@@ -82,7 +82,6 @@ internal class UpdateCampaignTool(IPromotionService promotionService, CommerceTo
 
     /// <summary>
     /// Validates obligated parameters
-    /// Step 1: Check parameters
     /// </summary>
     private static object? ValidateParameters(UpdateCampaignParameters parameters)
     {
@@ -96,7 +95,6 @@ internal class UpdateCampaignTool(IPromotionService promotionService, CommerceTo
 
     /// <summary>
     /// Updates the campaign with new properties
-    /// Step 3: Update campaign
     /// </summary>
     private async Task<CampaignResponseModel?> UpdateCampaignAsync(UpdateCampaignParameters parameters)
     {
@@ -119,20 +117,19 @@ internal class UpdateCampaignTool(IPromotionService promotionService, CommerceTo
 
         // The link combines the site base URL, the commerce marketing UI path and the formatted
         // reference of the updated campaign.
-        string uiLinkUrl = await promotionService.GetSiteBaseUrlAsync();
+        string siteBaseUrl = await promotionService.GetSiteBaseUrlAsync();
 
         // Return response model
         return new CampaignResponseModel
         {
             StatusCode = 200,
             Message = "Campaign updated successfully.",
-            LinkUrl = $"{uiLinkUrl}/ui/Commerce/marketing#context=epi.cms.contentdata:///{updatedReference.ToFormattedString()}"
+            LinkUrl = $"{siteBaseUrl}/ui/Commerce/marketing#context=epi.cms.contentdata:///{updatedReference.ToFormattedString()}"
         };
     }
 
     /// <summary>
     /// Formats the success message with a link to the campaign
-    /// Step 4: Format success message
     /// </summary>
     private static void FormatSuccessMessage(CampaignResponseModel model)
     {

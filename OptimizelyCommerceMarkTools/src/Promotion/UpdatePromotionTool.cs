@@ -82,7 +82,7 @@ internal class UpdatePromotionTool(
                 return UpdateErrorResponse("Failed to update promotion", statusCode: 500);
             }
 
-            // Step 4: Format success message
+            // Format success message
             FormatSuccessMessage(result);
 
             return result;
@@ -117,7 +117,7 @@ internal class UpdatePromotionTool(
     /// </summary>
     private object? ValidateParameters(UpdatePromotionParameters parameters)
     {
-        // Step 1: Check required parameters
+        // Check required parameters
         if (string.IsNullOrEmpty(parameters.Id))
         {
             return UpdateErrorResponse("Promotion Id is required", statusCode: 400);
@@ -128,7 +128,6 @@ internal class UpdatePromotionTool(
 
     /// <summary>
     /// Updates the promotion with new properties
-    /// Step 3: Update promotion
     /// </summary>
     private async Task<PromotionResponseModel?> UpdatePromotionAsync(UpdatePromotionParameters parameters)
     {
@@ -153,20 +152,19 @@ internal class UpdatePromotionTool(
 
         // The link is assembled from the site base URL, the marketing UI path and the formatted
         // reference of the updated promotion.
-        string uiLinkUrl = await promotionService.GetSiteBaseUrlAsync();
+        string siteBaseUrl = await promotionService.GetSiteBaseUrlAsync();
 
         // Return response model
         return new PromotionResponseModel
         {
             StatusCode = 200,
             Message = "Update promotion successfully.",
-            LinkUrl = $"{uiLinkUrl}/ui/Commerce/marketing#context=epi.cms.contentdata:///{updatedReference.ToFormattedString()}"
+            LinkUrl = $"{siteBaseUrl}/ui/Commerce/marketing#context=epi.cms.contentdata:///{updatedReference.ToFormattedString()}"
         };
     }
 
     /// <summary>
     /// Formats the success message with a link to the promotion
-    /// Step 4: Format success message
     /// </summary>
     private void FormatSuccessMessage(PromotionResponseModel model)
     {
