@@ -67,7 +67,7 @@ internal class OrderDetailLinkTool
         {
             // The 500 is set on the HTTP context explicitly as well as in the problem result.
             ToolResponseStatus.Apply(_httpContextAccessor.HttpContext, 500);
-            return Results.Problem($"{ex.Message}", statusCode: 500, title: "Order detail link generation failed");
+            return Results.Problem(ex.Message, statusCode: 500, title: "Order detail link generation failed");
         }
     }
 }

@@ -56,7 +56,7 @@ internal class OrderFilterTool
             // The 500 is set on the HTTP context as well as in the problem result, with the
             // exception message as detail.
             ToolResponseStatus.Apply(_httpContextAccessor.HttpContext, 500);
-            return Results.Problem($"{ex.Message}", statusCode: 500, title: "Order search failed");
+            return Results.Problem(ex.Message, statusCode: 500, title: "Order search failed");
         }
     }
 }

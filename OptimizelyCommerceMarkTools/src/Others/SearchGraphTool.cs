@@ -59,7 +59,7 @@ internal class SearchGraphTool
         {
             // Every exception becomes a 500 problem with the raw exception message as its detail,
             // including one raised because the token was cancelled.
-            return Results.Problem($"{ex.Message}", statusCode: 500, title: "Graph API search failed");
+            return Results.Problem(ex.Message, statusCode: 500, title: "Graph API search failed");
         }
     }
 
